@@ -36,13 +36,13 @@ namespace IURLDLPlugins
     public class AWSTempCredProvider
     {
         // simple variant that only takes an idtoken (> refreshtoken > authtoken)
-        public Credentials GetTemporaryRoleCredentials(AuthTokens tokens, string roleArn, string idPoolId)
+        public Amazon.CognitoIdentity.Model.Credentials GetTemporaryRoleCredentials(AuthTokens tokens, string roleArn, string idPoolId)
         {
             var acctId = Arn.Parse(roleArn).AccountId;
             return GetTemporaryRoleCredentialsCommon(tokens, acctId, roleArn, idPoolId);
         }
 
-        public Credentials GetTemporaryDefaultRoleCredentials(AuthTokens tokens, string acctId, string idPoolId)
+        public Amazon.CognitoIdentity.Model.Credentials GetTemporaryDefaultRoleCredentials(AuthTokens tokens, string acctId, string idPoolId)
         {
             return GetTemporaryRoleCredentialsCommon(tokens, acctId, null, idPoolId);
         }
@@ -61,7 +61,7 @@ namespace IURLDLPlugins
             idClient = new AmazonCognitoIdentityClient(new AnonymousAWSCredentials(), acfg);
         }
 
-        private Credentials GetTemporaryRoleCredentialsCommon(AuthTokens tokens, string acctId, string roleArn, string idPoolId)
+        private Amazon.CognitoIdentity.Model.Credentials GetTemporaryRoleCredentialsCommon(AuthTokens tokens, string acctId, string roleArn, string idPoolId)
         {
             // try to automatically login via our tokens
             // otherwise it'll be unauthenticated - eg.

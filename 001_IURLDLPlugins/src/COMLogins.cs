@@ -38,7 +38,7 @@ namespace IURLDLPlugins
 			token = CommonNet.URLBase64ToNetBase64(token);
 			// Base64 needs a length that is a multiple of 4, and URL-safe JWT parts drop the
 			// padding. A 22-char part rounds up to 24 and gets "==" appended.
-			int align = Common.RoundUp(token.Length, alignment:4);
+			int align = Common.RoundUp(token.Length, multiple:4);
 			token = token.PadRight(align, '=');
 			byte[] decodedToken = Convert.FromBase64String(token);
 			return Encoding.UTF8.GetString(decodedToken);;

@@ -119,6 +119,12 @@ namespace IURLDLPlugins
 		}
 	}
 
+	public class UIMenuItem
+	{
+		public string name;
+		public UIMenuItemCallback callback;
+	}
+
 	public struct BrowserLoginArgs
 	{
 		/// <summary>
@@ -402,6 +408,14 @@ namespace IURLDLPlugins
 		}
 	}
 	
+	public class AccessDeniedException : Exception
+	{
+		public AccessDeniedException(string message)
+			: base(message)
+		{
+		}
+	}
+
 	public class EntitlementException : Exception
 	{
 		public EntitlementException(string msg, bool loaded)

@@ -301,6 +301,24 @@ namespace IURLDLPlugins
             return result;
         }
 
+        /// <summary>
+        /// Two null arrays are equal; a null and a non-null array are not.
+        /// </summary>
+        private static bool AreArraysEqual<T>(T[] one, T[] two)
+        {
+            if (one == null || two == null)
+                return one == two;
+            if (one.Length != two.Length)
+                return false;
+            var comparer = EqualityComparer<T>.Default;
+            for (int i = 0; i < one.Length; i++)
+            {
+                if (!comparer.Equals(one[i], two[i]))
+                    return false;
+            }
+            return true;
+        }
+
         public void ResetContent(string m3uText)
         {
             lines = m3uText.Split(new char[] { '\n' });

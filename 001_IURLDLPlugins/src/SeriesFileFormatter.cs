@@ -10,7 +10,7 @@ namespace IURLDLPlugins {
 
         public SeriesFileFormatter(string formatString) {
             StringBuilder sb = new(64);
-            sb.Append(@"\/:?|*""<>");
+            sb.Append(@"\\/:?|*""<>");
             // Control characters 0 to 31 are banned from file names along with the punctuation
             // above.
             for (int i = 0; i < 32; i++) {

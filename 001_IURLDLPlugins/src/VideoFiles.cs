@@ -336,7 +336,7 @@ namespace IURLDLPlugins
             bool retVal = false;
             
             string ffmpegPath = Environment.ExpandEnvironmentVariables("\"%FFMPEG%\"");
-            if (Common.DetermineOS() != Common.OSType.Windows)
+            if (Common.DetermineOS() != Common.OS.Win)
                 ffmpegPath = Environment.ExpandEnvironmentVariables("%FFMPEG%"); //don't add extraneous double-quotes (mono always adds them for us...)
 
             ProcessStartInfo psi = new ProcessStartInfo(ffmpegPath, commandLine);
