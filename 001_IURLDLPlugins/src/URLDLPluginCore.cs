@@ -14,7 +14,7 @@ namespace IURLDLPlugins {
     /// enums.
     /// </summary>
     public enum WinIcon { Warning, Error, Information, Question }
-    public enum WinResult { None, OK, Cancel, Yes, No, Abort, Retry, Ignore }
+    public enum WinResult { None, OK, Cancel, Yes, No, Abort, Retry, Ignore, UserClosed }
 
     public enum CredentialResult { OK, Cancel }
 

@@ -50,12 +50,12 @@ namespace UrlDL
         {
             this.dialogMessage.Text = mbParams.messageText;
             this.Text = mbParams.title;
-            // The left button starts hidden, so only AbortIgnoreRetry and YesNoCancel show three
+            // The left button starts hidden, so only AbortRetryIgnore and YesNoCancel show three
             // buttons. The other sets fill just the middle and rightmost slots. A value with no
             // case leaves the placeholder captions and no DialogResult on any button.
             switch (mbParams.buttons)
             {
-                case WinButtons.AbortIgnoreRetry:
+                case WinButtons.AbortRetryIgnore:
                     this.leftButton.Text = "&Abort";
                     this.leftButton.DialogResult = DialogResult.Abort;
                     this.leftButton.Visible = true;
@@ -65,15 +65,15 @@ namespace UrlDL
                     this.rightMostButton.DialogResult = DialogResult.Ignore;
                     break;
 
-                // This set shows both OK and Cancel; OKOnly is the single-button set.
-                case WinButtons.OK:
+                // This set shows both OK and Cancel; OK is the single-button set.
+                case WinButtons.OKCancel:
                     this.middleButton.Text = "&OK";
                     this.middleButton.DialogResult = DialogResult.OK;
                     this.rightMostButton.Text = "&Cancel";
                     this.rightMostButton.DialogResult = DialogResult.Cancel;
                     break;
 
-                case WinButtons.OKOnly:
+                case WinButtons.OK:
                     // With the middle button hidden, the lone OK sits in the rightmost slot.
                     this.middleButton.Visible = false;
                     this.rightMostButton.Text = "&OK";
@@ -160,7 +160,7 @@ namespace UrlDL
             DialogResult result = (DialogResult)this.Owner.Invoke(new Func<DialogResult>(ShowOnUIThread));
 
             // ShowDialog reports Cancel when the box is closed from the title bar. Any result
-            // without a case here, such as None, becomes NotShown.
+            // without a case here, such as None, stays None.
             switch (result)
             {
                 case DialogResult.Abort:
@@ -181,7 +181,7 @@ namespace UrlDL
                     break;
             }
 
-            return WinResult.NotShown;
+            return WinResult.None;
         }
 
         /// <summary>

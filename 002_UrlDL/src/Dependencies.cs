@@ -92,7 +92,7 @@ namespace UrlDL
                 if (flags != Installed.ALL && (flags & Installed.FFMPEG) == 0)
                 {
                     MessageBox.Show("FFMPEG was not found. This is required to download videos." + Environment.NewLine +
-                                   (sys == Common.OS.WINDOWS ? FFMPEG_WIN_DESC : FFMPEG_NIX_DESC),
+                                   (sys == Common.OS.Win ? FFMPEG_WIN_DESC : FFMPEG_NIX_DESC),
                                     "LetMeAtIt Dependencies", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
@@ -114,7 +114,7 @@ namespace UrlDL
             flags |= CheckDirForFile(depsDir, "ffmpeg.exe",      "FFMPEG", Installed.FFMPEG);
             flags |= CheckDirForFile(depsDir, "youtube-dl.exe",  "YTDL" ,  Installed.YOUTUBE_DL);
             flags |= CheckDirForFile(depsDir, "youtube-dlp.exe", "YTDLP",  Installed.YOUTUBE_DLP);
-            flags |= CheckForCef105(Common.OS.WINDOWS);
+            flags |= CheckForCef105(Common.OS.Win);
 
             Trace.WriteLine(string.Format("Dependencies: Windows checking returned 0x{0:x}", (int)flags));
             return flags;
@@ -167,7 +167,7 @@ namespace UrlDL
             // variable pointing at the /usr/local/bin copy. The flags are the OR of both searches.
             return Installed.NONE     | CheckNixDir("/usr/bin/") 
                                       | CheckNixDir("/usr/local/bin/")
-                                      | CheckForCef105(Common.OS.NON_WINDOWS);
+                                      | CheckForCef105(Common.OS.Nix);
         }
 
         private static Installed CheckExistingEnvVar(string envvar, Installed toSet)
@@ -204,7 +204,7 @@ namespace UrlDL
         {
             Installed flags;
 
-            if (os == Common.OS.WINDOWS)
+            if (os == Common.OS.Win)
             {
                 flags = CheckWindowsDependencies(startupInfo);
             }
@@ -219,7 +219,7 @@ namespace UrlDL
         static Installed CheckForCef105(Common.OS os)
         {
             int    size	  = IntPtr.Size;
-            string fileName = String.Format(CEF_INSTALLED_FILE_FORMAT, (os == Common.OS.WINDOWS) ? "win" : "lin", (size == 8) ? "64" : "32");
+            string fileName = String.Format(CEF_INSTALLED_FILE_FORMAT, (os == Common.OS.Win) ? "win" : "lin", (size == 8) ? "64" : "32");
 
             // A positive NoCEFPrompt setting reports the runtime as installed even when the marker
             // file is absent. This stops the install prompt from repeating.
@@ -235,7 +235,7 @@ namespace UrlDL
         {
             int    size = IntPtr.Size;
             Common.OS os = Common.DetermineOS();
-            string fileName = String.Format(CEF_INSTALLED_FILE_FORMAT, (os == Common.OS.WINDOWS) ? "win" : "lin", (size == 8) ? "64" : "32");
+            string fileName = String.Format(CEF_INSTALLED_FILE_FORMAT, (os == Common.OS.Win) ? "win" : "lin", (size == 8) ? "64" : "32");
             string localPath = Path.GetTempPath();
             string tempFile = Path.Combine(localPath, fileName);
             // The temp file works as a lock and a state marker. FileShare.None lets only one
@@ -278,7 +278,7 @@ namespace UrlDL
             {
                 AppConfig config = AppConfig.GetInstance();
 
-                if (os == Common.OS.WINDOWS)
+                if (os == Common.OS.Win)
                 {
                     cefZipLink = (size == 8) ? config.CefWin64 : config.CefWin32;
                 }
@@ -422,7 +422,7 @@ namespace UrlDL
                     // extracted.
                     try
                     {
-                        using (FileStream outstream = File.OpenWrite(destPath))
+                        using (FileStream outstream = File.Create(destPath))
                         {
                             istream.CopyTo(outstream);
                         }
@@ -458,7 +458,7 @@ namespace UrlDL
             {
                 MessageBox.Show(
                     "Youtube-DL(P) was not found. This is required to use the youtube-dl(p) plugin and youtube downloads will not work without it. " +
-                    (Common.DetermineOS() == Common.OS.WINDOWS ? YTDL_WIN_DESC : YTDL_NIX_DESC),
+                    (Common.DetermineOS() == Common.OS.Win ? YTDL_WIN_DESC : YTDL_NIX_DESC),
                     "LetMeAtIt Dependencies", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation);
             }
 

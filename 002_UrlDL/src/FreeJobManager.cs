@@ -1,5 +1,5 @@
 using IURLDLPlugins;
-using IURLDLPlugins.Common;
+using static IURLDLPlugins.Common;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

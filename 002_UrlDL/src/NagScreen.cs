@@ -6,7 +6,7 @@ using System.Text;
 using System.Collections.Generic;
 
 using IURLDLPlugins;
-using JSon;
+using static UrlDL.JSon;
 
 namespace UrlDL
 {

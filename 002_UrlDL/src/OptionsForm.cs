@@ -31,7 +31,7 @@ namespace UrlDL
             autoQualityChoiceBox.DisplayMember = "Name";
             autoQualityChoiceBox.ValueMember = "Value";
 
-            string autoQualityChoice = Settings.Get<string>("AUTO_QUALITY");
+            string autoQualityChoice = IURLDLPlugins.Settings.Get<string>("AUTO_QUALITY");
             // A stored value matching no entry leaves the box on its initial selection.
             if (!string.IsNullOrEmpty(autoQualityChoice))
             {
@@ -44,15 +44,15 @@ namespace UrlDL
                     }
                 }
             }
-            tsOutput.Checked = Settings.Get<bool>("DO_TS_OUTPUT");
+            tsOutput.Checked = IURLDLPlugins.Settings.Get<bool>("DO_TS_OUTPUT");
             // This key must be spelled exactly as on save, including its casing.
-            subtitleCheck.Checked = Settings.Get<bool>("EXTRACT_SUBTITlES");
-            metadataCheck.Checked = Settings.Get<bool>("ADD_MP4_METADATA", true);
-            thumbnailCheck.Checked = Settings.Get<bool>("DOWNLOAD_THUMBNAILS", true);
-            impreciseTrimCheck.Checked = Settings.Get<bool>("IMPRECISE_TRIMS", true);
+            subtitleCheck.Checked = IURLDLPlugins.Settings.Get<bool>("EXTRACT_SUBTITlES");
+            metadataCheck.Checked = IURLDLPlugins.Settings.Get<bool>("ADD_MP4_METADATA", true);
+            thumbnailCheck.Checked = IURLDLPlugins.Settings.Get<bool>("DOWNLOAD_THUMBNAILS", true);
+            impreciseTrimCheck.Checked = IURLDLPlugins.Settings.Get<bool>("IMPRECISE_TRIMS", true);
 
             sectionHelpText.Text = "Type in the box and use the dropdown to set the file\nname format for files downloaded as a playlist\nor single videos when no file name is entered";
-            string seriesFormat = Settings.Get<string>("SERIES_FILENAME_FORMAT", "{Episode}");
+            string seriesFormat = IURLDLPlugins.Settings.Get<string>("SERIES_FILENAME_FORMAT", "{Episode}");
             sff = new SeriesFileFormatter(seriesFormat);
             replacements = new Dictionary<string, string>(5);
             ListBoxSelectionText[] possibleSectionChoices = new ListBoxSelectionText[] {
@@ -82,7 +82,7 @@ namespace UrlDL
             // replacements must already exist.
             formatStringText.Text = seriesFormat;
 
-            Settings.DownloadDuplicateAnswer dda = Settings.Get<Settings.DownloadDuplicateAnswer>("DOWNLOAD_DUPLICATES", IURLDLPlugins.Settings.DownloadDuplicateAnswer.Ask);
+            IURLDLPlugins.Settings.DownloadDuplicateAnswer dda = IURLDLPlugins.Settings.Get<IURLDLPlugins.Settings.DownloadDuplicateAnswer>("DOWNLOAD_DUPLICATES", IURLDLPlugins.Settings.DownloadDuplicateAnswer.NO_ANSWER);
             // The enum value is used as the item index, so its order must match "Ask", "Always
             // Download", "Always Ignore".
             duplicateAnswerChoiceBox.SelectedIndex = (int)dda;
@@ -154,7 +154,7 @@ namespace UrlDL
             // left unchanged.
             if (dda >= 0 && dda <= 2)
             {
-                IURLDLPlugins.Settings.Set("DOWNLOAD_DUPLICATES", (Settings.DownloadDuplicateAnswer)dda);
+                IURLDLPlugins.Settings.Set("DOWNLOAD_DUPLICATES", (IURLDLPlugins.Settings.DownloadDuplicateAnswer)dda);
             }
 
             Close();

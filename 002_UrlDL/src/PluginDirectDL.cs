@@ -145,7 +145,7 @@ namespace UrlDL
 
                     // Cancel and Suspend are only noticed between reads. A blocking read delays
                     // them.
-                    bail = statusFlags.IsSet(JobStatus.Flags.CANCEL | JobStatus.Flags.SUSPEND);
+                    bail = statusFlags.IsSet(JobStatus.Flags.CancelRequested | JobStatus.Flags.SuspendRequested);
 
                     // The status text is refreshed every 10 reads to limit UI updates.
                     if (loop % 10 == 0)
@@ -167,7 +167,7 @@ namespace UrlDL
                 progressWnd.SetProgressVisibility(false);
             }
 
-            if (!statusFlags.IsSet(JobStatus.Flags.CANCEL | JobStatus.Flags.SUSPEND))
+            if (!statusFlags.IsSet(JobStatus.Flags.CancelRequested | JobStatus.Flags.SuspendRequested))
             {
                 string msg;
 
@@ -185,7 +185,7 @@ namespace UrlDL
             // A suspended job keeps its position and is neither signalled nor removed, so a later
             // Run resumes from gotSoFar. A completed or cancelled job signals waiters and removes
             // itself.
-            if (!statusFlags.IsSet(JobStatus.Flags.SUSPEND))
+            if (!statusFlags.IsSet(JobStatus.Flags.SuspendRequested))
             {
                 finEv.Set();
                 this.plugin.RemoveJob(this);
@@ -198,13 +198,13 @@ namespace UrlDL
 
         public override void Cancel()
         {
-            statusFlags.Or(JobStatus.Flags.CANCEL);
+            statusFlags.Or(JobStatus.Flags.CancelRequested);
             Trace.WriteLine(string.Format("DirectDL: Cancelling job for {0}", this.Url));
         }
 
         public override void Suspend()
         {
-            statusFlags.Or(JobStatus.Flags.SUSPEND);
+            statusFlags.Or(JobStatus.Flags.SuspendRequested);
             Trace.WriteLine(string.Format("DirectDL: Suspeding job for {0}", this.Url));
         }
 

@@ -59,6 +59,11 @@ namespace UrlDL
             var sec = new System.Security.AccessControl.MutexSecurity();
             sec.SetSecurityDescriptorSddlForm("D:(A;;0x001f0001;;;S-1-5-18)(A;;0x001f0001;;;S-1-5-32-544)(A;;0x00120001;;;S-1-1-0)");
             Mutex instanceMutex = new Mutex(true, "lmi_lmaihost.example", out createdNew, sec);
+            // Mono's named mutexes are private to a process, so there a lock on a file stands in
+            if (createdNew && Common.DetermineRuntime() == Common.Runtime.Mono)
+            {
+                createdNew = LockInstanceFile();
+            }
             if (!createdNew)
             {
                 MessageBox.Show("Multiple instances are not allowed", "LetMeAtIt");
@@ -124,6 +129,22 @@ namespace UrlDL
             }
         }
             
+
+        private static bool LockInstanceFile()
+        {
+            try
+            {
+                var lockFile = new System.IO.FileStream(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "lmi_lmaihost.example.lock"),
+                    System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite);
+                lockFile.Lock(0, 1);
+                AppDomain.CurrentDomain.SetData("InstanceLock", lockFile);
+                return true;
+            }
+            catch (System.IO.IOException)
+            {
+                return false;
+            }
+        }
 
         static System.Reflection.Assembly ResolveDependencies(object sender, ResolveEventArgs args)
         {
@@ -269,7 +290,7 @@ namespace UrlDL
         public string userAllowed;
         public UInt64 allowedTime;
         public Dictionary<string, List<URLPattern>> recognisers;
-        public List<IURLDLPlugins.JSon.PluginUpgrade> upgrades;
+        public List<UrlDL.JSon.PluginUpgrade> upgrades;
         public AmzConfig amzConfig;
         public string upgradeUrl;
         public string accountUrl;
@@ -312,7 +333,7 @@ namespace UrlDL
             }
             c.amzConfig = this.amzConfig.Clone();
             c.recognisers = new Dictionary<string, List<URLPattern>>(this.recognisers);
-            c.upgrades = new List<IURLDLPlugins.JSon.PluginUpgrade>(upgrades);
+            c.upgrades = new List<UrlDL.JSon.PluginUpgrade>(upgrades);
             c.version = this.version;
             return c;
         }

@@ -32,7 +32,7 @@ namespace UrlDL
                 case WinButtons.YesNo: return MessageBoxButtons.YesNo;
                 case WinButtons.YesNoCancel: return MessageBoxButtons.YesNoCancel;
                 default: 
-                case WinButtons.Ok: 
+                case WinButtons.OK: 
                     return MessageBoxButtons.OK;
             }
         }
@@ -42,7 +42,7 @@ namespace UrlDL
             switch (wi)
             {
                 case WinIcon.Error: return MessageBoxIcon.Hand;
-                case WinIcon.Exclamation: return MessageBoxIcon.Exclamation;
+                case WinIcon.Warning: return MessageBoxIcon.Exclamation;
                 case WinIcon.Question: return MessageBoxIcon.Question;
                 default:
                 case WinIcon.Information:
@@ -58,7 +58,7 @@ namespace UrlDL
                 case DialogResult.Cancel: return WinResult.Cancel;
                 case DialogResult.Ignore: return WinResult.Ignore;
                 case DialogResult.No: return WinResult.No;
-                case DialogResult.OK: return WinResult.Ok;
+                case DialogResult.OK: return WinResult.OK;
                 case DialogResult.Retry: return WinResult.Retry;
                 case DialogResult.Yes: 
                     return WinResult.Yes;

@@ -58,7 +58,7 @@ namespace UrlDL
         private void UpdateYTDL()
         {
             Common.OS os = Common.DetermineOS();
-            if (os == Common.OS.Windows)
+            if (os == Common.OS.Win)
             {
                 if (!this.forcedUpdate)
                 {

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace UrlDL
 {
-  class MainDlg
+  partial class MainDlg
   {
     internal static Icon GetPEIcon()
     {

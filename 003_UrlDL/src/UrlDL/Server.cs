@@ -17,9 +17,11 @@ namespace UrlDL
     /// Signs the user in to the account and fetches entitlements and settings from the update
     /// server in one startup call.
     /// </summary>
-    class Server
+    partial class Server
     {
         const string UPDATE_URL = @"https://secure.updateserver.example/lmai/browser.php";
+        // A setting points the programs at another server, such as a stand-in on this machine.
+        static string UpdateUrl => Environment.GetEnvironmentVariable("URLDL_UPDATE_URL") ?? UPDATE_URL;
         const string LMAI_CREDENTIALS_FILE = @"persist/lmaicreds.bin";
         const string USER_AGENT = "RaltaDor";
 
@@ -38,6 +40,8 @@ namespace UrlDL
             public string ipError;
             public Entitlement[] entitlements;
             public LMAIConfig appConfig;
+            public string updateUrl;
+            public ulong updateTime;
         }
 
         private static string GetLMAIToken(Form dlMan)
@@ -182,7 +186,7 @@ namespace UrlDL
                 webClient.Headers.Add(HttpRequestHeader.Authorization, $"Bearer {token}");
             }
 
-            string url = UPDATE_URL;
+            string url = UpdateUrl;
             url += "?plugs=interceptcs"; //request CefSharp interception module details
             Trace.WriteLine("Update: Contacting " + url);
             var gzjson = webClient.DownloadData( url );
@@ -217,6 +221,8 @@ namespace UrlDL
                     updateResult.ipError = $"Your account is currently active at ip address {resultJson.activeIPAddress}.{Environment.NewLine}Unblocked browsing is not available{Environment.NewLine}";
                 }
                 updateResult.appConfig = resultJson.config;
+                updateResult.updateUrl = resultJson.updateUrl;
+                updateResult.updateTime = resultJson.updateTime;
                 // Throws if config is absent, which the catch reports as a parse failure.
                 AWS.FixTimerSkew(responseTime, resultJson.config.allowedTime);
                 webClient.Dispose();

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace UrlDL.Tests
+{
+    /// <summary>
+    /// Serves one file on 127.0.0.1, in 64 KiB pieces with a pause between them, honouring Range
+    /// requests, and records the Range header of each request.
+    /// </summary>
+    class TestServer : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public readonly byte[] Data;
+        public readonly List<string> Ranges = new List<string>();
+        public int PauseMs;
+        public string Url;
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public TestServer(int size, int pauseMs)
+        {
+            Data = new byte[size];
+            new Random(size).NextBytes(Data);
+            PauseMs = pauseMs;
+            int port = FreePort();
+            Url = $"http://127.0.0.1:{port}/file.bin";
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        void Serve()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = listener.GetContext(); }
+                catch (Exception) { return; }
+                new Thread(() => Answer(ctx)) { IsBackground = true }.Start();
+            }
+        }
+
+        void Answer(HttpListenerContext ctx)
+        {
+            string range = ctx.Request.Headers["Range"];
+            lock (Ranges) Ranges.Add(range);
+            int start = range == null ? 0 : int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
+            var resp = ctx.Response;
+            if (range != null)
+            {
+                resp.StatusCode = 206;
+                resp.AddHeader("Content-Range", $"bytes {start}-{Data.Length - 1}/{Data.Length}");
+            }
+            resp.ContentLength64 = Data.Length - start;
+            try
+            {
+                for (int i = start; i < Data.Length; i += 65536)
+                {
+                    resp.OutputStream.Write(Data, i, Math.Min(65536, Data.Length - i));
+                    resp.OutputStream.Flush();
+                    Thread.Sleep(PauseMs);
+                }
+                resp.Close();
+            }
+            catch (Exception) { }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+        }
+    }
+}
