@@ -503,6 +503,11 @@ namespace IURLDLPlugins
                 FileName = url,
                 WindowStyle = ProcessWindowStyle.Normal
             };
+            // Mono cannot shell-execute an address, so there the desktop's opener is started directly
+            if (DetermineRuntime() == Runtime.Mono && DetermineOS() == OS.Nix)
+            {
+                psi = new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false };
+            }
             var process = System.Diagnostics.Process.Start(psi);
             if (process != null)
             {

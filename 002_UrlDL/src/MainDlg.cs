@@ -294,7 +294,14 @@ namespace UrlDL
         {
             if (ure == null)
                 return;
-            InvokeOnUIThread(() => GetNagScreen().AskForPluginUpgrade(ure.Message, ure.PluginTag, this));
+            InvokeOnUIThread(() => ShowNagScreen(nag => nag.AskForPluginUpgrade(ure.Message, ure.PluginTag, this)));
+        }
+
+        private void ShowNagScreen(Action<NagScreen> show)
+        {
+            show(GetNagScreen());
+            // the upgrade screen hides rather than closes, and Mono then leaves this window disabled
+            Enabled = true;
         }
 
         private NagScreen GetNagScreen()
@@ -362,7 +369,7 @@ namespace UrlDL
 
         private void upgradeMenuItem_Click(object sender, EventArgs e)
         {
-            GetNagScreen().ShowDialog(this);
+            ShowNagScreen(nag => nag.ShowDialog(this));
         }
 
         private void updateYtdlMenuItem_Click(object sender, EventArgs e)

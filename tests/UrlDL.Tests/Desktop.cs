@@ -17,13 +17,20 @@ namespace UrlDL.Tests
     class Desktop : IDisposable
     {
         static bool initialised;
-        readonly Thread uiThread;
+        static Thread uiThread;
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> uiWork = new System.Collections.Concurrent.BlockingCollection<Action>();
+        readonly ManualResetEvent closed = new ManualResetEvent(false);
         public MainDlg Window;
         public static string ProgramDir => Path.GetDirectoryName(typeof(MainDlg).Assembly.Location);
 
         public Desktop(string updateUrl = "http://127.0.0.1:1/update", bool freshSettings = true)
         {
             Environment.SetEnvironmentVariable("URLDL_UPDATE_URL", updateUrl);
+            // a newer server config is saved over the shipped one, which each start puts back
+            string config = Path.Combine(ProgramDir, "localconfig.json");
+            if (!File.Exists(config + ".orig"))
+                File.Copy(config, config + ".orig");
+            File.Copy(config + ".orig", config, true);
             if (freshSettings)
             {
                 File.Delete(Path.Combine(ProgramDir, "browsesettings.psi"));
@@ -38,24 +45,36 @@ namespace UrlDL.Tests
             }
             var created = new ManualResetEvent(false);
             Exception failure = null;
-            uiThread = new Thread(() =>
+            // one UI thread serves every test in turn, as one program run after another
+            if (uiThread == null)
+            {
+                uiThread = new Thread(() =>
+                {
+                    foreach (Action run in uiWork.GetConsumingEnumerable())
+                        run();
+                }) { IsBackground = true };
+                uiThread.SetApartmentState(ApartmentState.STA);
+                uiThread.Start();
+            }
+            uiWork.Add(() =>
             {
                 try
                 {
                     AppConfig.Initialize();
                     Window = new MainDlg(new StartupInfo());
+                    Window.HandleCreated += (s, e) => created.Set();
+                    Application.Run(Window);
                 }
                 catch (Exception e)
                 {
                     failure = e;
                     created.Set();
-                    return;
                 }
-                Window.HandleCreated += (s, e) => created.Set();
-                Application.Run(Window);
+                finally
+                {
+                    closed.Set();
+                }
             });
-            uiThread.SetApartmentState(ApartmentState.STA);
-            uiThread.Start();
             Assert.True(created.WaitOne(30000), "the main window did not open");
             if (failure != null)
                 throw failure;
@@ -112,10 +131,43 @@ namespace UrlDL.Tests
         /// </summary>
         public static void Press(Form form, string caption)
         {
+            // as a user would, give the window a moment to settle first
+            Thread.Sleep(300);
             OnUI(form, () =>
             {
                 var button = All(form).OfType<Button>().First(b => b.Visible && b.Text.Replace("&", "") == caption);
                 button.PerformClick();
+            });
+        }
+
+        /// <summary>
+        /// Clicks a menu item of the main window, such as "File", "Options...".
+        /// </summary>
+        public void ClickMenu(params string[] path)
+        {
+            Window.BeginInvoke(new Action(() =>
+            {
+                ToolStripItemCollection items = Window.MainMenuStrip.Items;
+                ToolStripMenuItem item = null;
+                foreach (string name in path)
+                {
+                    item = items.OfType<ToolStripMenuItem>().First(i => i.Text.Replace("&", "") == name);
+                    items = item.DropDownItems;
+                }
+                item.PerformClick();
+            }));
+        }
+
+        /// <summary>
+        /// Types into the enabled, editable text boxes of a window, in tab order.
+        /// </summary>
+        public static void Type(Form form, params string[] texts)
+        {
+            OnUI(form, () =>
+            {
+                var boxes = All(form).OfType<TextBox>().Where(t => t.Enabled && !t.ReadOnly).OrderBy(t => t.TabIndex).ToList();
+                for (int i = 0; i < texts.Length; i++)
+                    boxes[i].Text = texts[i];
             });
         }
 
@@ -129,6 +181,16 @@ namespace UrlDL.Tests
                 string.Join("\n", All(form).Where(c => c is Label || c is TextBoxBase).Select(c => c.Text)));
 
         /// <summary>
+        /// A file in a new folder of its own, so the save dialog has little to list.
+        /// </summary>
+        public static string NewOutputFile(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "urldl-out", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, name);
+        }
+
+        /// <summary>
         /// Answers the save dialog for a URL with the given file.
         /// </summary>
         public static void SaveAs(string url, string file)
@@ -137,7 +199,9 @@ namespace UrlDL.Tests
             Thread.Sleep(500);
             OnUI(dialog, () =>
             {
-                var name = All(dialog).OfType<ComboBox>().First(c => c.Visible && c.Text.Length > 0 && c.DropDownStyle == ComboBoxStyle.DropDown);
+                // the file name box holds the name the window suggests for the URL
+                string suggested = Path.GetFileName(new Uri(url).LocalPath);
+                var name = All(dialog).OfType<ComboBox>().First(c => c.Visible && c.Text == (suggested.Length > 0 ? suggested : "download"));
                 name.Text = file;
             });
             Press(dialog, "Save");
@@ -186,14 +250,21 @@ namespace UrlDL.Tests
         public void Dispose()
         {
             stopping = true;
+            answerer?.Join();
             try
             {
-                if (Window != null && !Window.IsDisposed)
-                    OnUI(Window, () => Window.Close());
+                // a user closes the open dialogs, then the main window
+                OnUI(Window, () =>
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != Window && !f.InvokeRequired).ToList())
+                        f.Close();
+                });
+                Window.BeginInvoke(new Action(() => Window.Close()));
             }
             catch (ObjectDisposedException) { }
             catch (InvalidOperationException) { }
-            uiThread.Join(30000);
+            if (!closed.WaitOne(60000))
+                throw new TimeoutException("the main window did not close");
         }
     }
 }

@@ -50,10 +50,10 @@ namespace UrlDL.Tests
         [Fact]
         public void ACopiedUrlIsDownloaded()
         {
-            using (var server = new TestServer(300000, 20))
+            using (var server = new TestServer(300000, 400))
             using (var d = StartWithoutServer())
             {
-                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+                string file = Desktop.NewOutputFile("file.bin");
                 var row = DownloadDirectly(d, server.Url, file);
                 for (int i = 0; i < 300 && !row.IsDisposed; i++)
                     Thread.Sleep(100);
@@ -74,7 +74,7 @@ namespace UrlDL.Tests
             using (var server = new TestServer(1000, 0))
             using (var d = StartWithoutServer(freshSettings: false))
             {
-                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+                string file = Desktop.NewOutputFile("file.bin");
                 var row = DownloadDirectly(d, server.Url, file);
                 WaitUntil(() => row.StatusText == "Having a rest - 17s", 5000);
                 Assert.Empty(server.Ranges);
@@ -101,7 +101,7 @@ namespace UrlDL.Tests
             using (var server = new TestServer(4000000, 40))
             using (var d = StartWithoutServer())
             {
-                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+                string file = Desktop.NewOutputFile("file.bin");
                 var row = DownloadDirectly(d, server.Url, file);
                 WaitUntil(() => SizeOf(file) > 500000);
                 Desktop.OnUI(row, () => Desktop.All(row).OfType<Button>().First(b => b.Text == "&Suspend").PerformClick());
@@ -124,7 +124,7 @@ namespace UrlDL.Tests
             using (var server = new TestServer(3000000, 40))
             using (var d = StartWithoutServer())
             {
-                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".bin");
+                string file = Desktop.NewOutputFile("file.bin");
                 var row = DownloadDirectly(d, server.Url, file);
 
                 string second = server.Url + "?second";

@@ -1,0 +1,206 @@
+using System;
+using System.CodeDom.Compiler;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace UrlDL.Tests
+{
+    /// <summary>
+    /// Site plugins that a server grants: assemblies sent as base64, loaded through Plugins and
+    /// RemotePlugins as the main window joins them.
+    /// </summary>
+    public class PluginTests
+    {
+        const string PluginSource = @"
+using System;
+using System.Collections.Generic;
+using IURLDLPlugins;
+using UrlDL;
+
+namespace SitePlugins
+{
+    public abstract class Base : IURLDLPlugin
+    {
+        public override bool RecognizeURL(string url) => url.Contains(Tag);
+        public override IURLDLJob CreateJob(string url, string outputFile) => null;
+        public override string Name => GetType().Name;
+        public override PluginInfo Info => new PluginInfo { name = Name, tag = Tag, version = new Version(1, 0), aboutText = ""about"" };
+        public override ICollection<IURLDLJob> LoadPersistedJobs(string directory) => new List<IURLDLJob>();
+        public override uint PersistJobs(string directory, ICollection<IURLDLJob> jobs) => 0;
+        public override void ClearPersistedData() { }
+        protected abstract string Tag { get; }
+    }
+
+    public class SitePlugin : Base
+    {
+        public SitePlugin(Common.PluginConfig config) { }
+        protected override string Tag => ""site"";
+    }
+
+    public class SitePlusPlugin : Base
+    {
+        public static Common.PluginConfig Config;
+        public SitePlusPlugin(Common.PluginConfig config) { Config = config; }
+        protected override string Tag => ""site"";
+    }
+
+    public class BetterDirect : Base
+    {
+        public BetterDirect(Common.PluginConfig config) { }
+        protected override string Tag => ""betterdirect"";
+    }
+
+    public class SiteJobManager : IDLManager
+    {
+        public static List<string> Jobs = new List<string>();
+        public static List<string> Plugins = new List<string>();
+        public SiteJobManager(Common.PluginConfig config) { }
+        public void Initialise(IPluginManager pluginMan, IJobUIManager uiCreator) { pluginMan.GetPlugins().ForEach(p => Plugins.Add(p.Name)); }
+        public void CreateJob(string url, string outputFile) { Jobs.Add(url + "" "" + outputFile); }
+        public void ResumeJob(object jobToken) { }
+        public void SuspendJob(object jobToken) { }
+        public void CancelJob(object jobToken) { }
+        public void StopAllJobs(bool cancel) { }
+        public bool HasActiveJobs() => false;
+        public void Shutdown(bool cancelActive) { }
+        public void SwitchedManagers() { }
+    }
+
+    public class Relationships : IPluginExtension
+    {
+        public List<TypeReplacement> GetRelationships() => new List<TypeReplacement>
+        {
+            new TypeReplacement(typeof(SitePlusPlugin), typeof(SitePlugin)),
+            new TypeReplacement(typeof(BetterDirect), Type.GetType(""UrlDL.zzzDirectDLPlugin, UrlDL"")),
+            new TypeReplacement(typeof(SiteJobManager), Type.GetType(""UrlDL.FreeJobManager, UrlDL"")),
+        };
+    }
+}";
+
+        static byte[] BuildPluginAssembly()
+        {
+            string output = Path.Combine(Path.GetTempPath(), "SitePlugins-" + Guid.NewGuid().ToString("N") + ".dll");
+            var options = new CompilerParameters(new[] { "System.dll", "System.Core.dll",
+                Path.Combine(Desktop.ProgramDir, "IURLDLPlugins.dll"), Path.Combine(Desktop.ProgramDir, "UrlDL.exe") }, output);
+            var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, PluginSource);
+            Assert.False(result.Errors.HasErrors, string.Join("\n", result.Errors.Cast<CompilerError>()));
+            byte[] data = File.ReadAllBytes(output);
+            File.Delete(output);
+            return data;
+        }
+
+        /// <summary>
+        /// A server that answers every request with the stand-in's config plus the given plugins.
+        /// </summary>
+        static HttpListener StartGrantingServer(JObject plugins, out string updateUrl)
+        {
+            int port = TestServer.FreePort();
+            string server = $"http://127.0.0.1:{port}";
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(Desktop.ProgramDir, "serverdata.json")).Replace("{server}", server));
+            var config = (JObject)data["config"];
+            config["userAllowed"] = "";
+            config["allowedTime"] = (ulong)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+            config["recognisers"]["site"] = JArray.Parse(@"[ { ""upgrade"": false, ""regex"": ""^https?://site\\.example/"" } ]");
+            byte[] answer = Encoding.UTF8.GetBytes(new JObject { ["config"] = config, ["plugins"] = plugins }.ToString());
+            var listener = new HttpListener();
+            listener.Prefixes.Add(server + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var ctx = listener.GetContext();
+                        ctx.Response.OutputStream.Write(answer, 0, answer.Length);
+                        ctx.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+            updateUrl = server + "/update";
+            return listener;
+        }
+
+        static Desktop StartSkippingSignIn(string updateUrl)
+        {
+            var d = new Desktop(updateUrl).Answer("Chrome Embedded Framework", "OK");
+            Desktop.Press(Desktop.WaitForForm(f => f is CredentialForm), "Cancel");
+            var until = DateTime.UtcNow.AddSeconds(20);
+            while (!AppConfig.GetInstance().RawConfig.recognisers.ContainsKey("site"))
+            {
+                Assert.True(DateTime.UtcNow < until, "the server config was not applied");
+                Thread.Sleep(50);
+            }
+            return d;
+        }
+
+        [Fact]
+        public void GrantedPluginsReplaceTypesAndTheJobManager()
+        {
+            var plugins = new JObject
+            {
+                ["items"] = new JObject
+                {
+                    ["site"] = new JArray(new JObject { ["data"] = Convert.ToBase64String(BuildPluginAssembly()), ["config"] = "site-config" })
+                }
+            };
+            using (StartGrantingServer(plugins, out string updateUrl))
+            using (var d = StartSkippingSignIn(updateUrl))
+            {
+                var oldManager = d.Window.JobManager;
+                string url = "https://site.example/show/1";
+                string file = Desktop.NewOutputFile("show.mp4");
+                Desktop.OnUI(d.Window, () => Clipboard.SetText(url));
+                Desktop.SaveAs(url, file);
+
+                var until = DateTime.UtcNow.AddSeconds(20);
+                while (d.Window.JobManager == oldManager)
+                {
+                    Assert.True(DateTime.UtcNow < until, "the job manager was not switched");
+                    Thread.Sleep(50);
+                }
+                var manager = d.Window.JobManager.GetType();
+                Assert.Equal("SiteJobManager", manager.Name);
+                // the new manager took the job after the old one said it was not for it
+                until = DateTime.UtcNow.AddSeconds(10);
+                while (((System.Collections.Generic.List<string>)manager.GetField("Jobs").GetValue(null)).Count == 0)
+                {
+                    Assert.True(DateTime.UtcNow < until, "the new job manager got no job");
+                    Thread.Sleep(50);
+                }
+                Assert.Equal(new[] { url + " " + file }, (System.Collections.Generic.List<string>)manager.GetField("Jobs").GetValue(null));
+
+                // the replacing types took the place of the ones they replace
+                var loaded = (System.Collections.Generic.List<string>)manager.GetField("Plugins").GetValue(null);
+                Assert.Equal(new[] { "BetterDirect", "SitePlusPlugin" }, loaded.OrderBy(n => n));
+                var config = (IURLDLPlugins.Common.PluginConfig)manager.Assembly.GetType("SitePlugins.SitePlusPlugin").GetField("Config").GetValue(null);
+                Assert.Equal("site-config", config.configText);
+                Assert.Equal("site-config", config.childConfig.configText);
+            }
+        }
+
+        [Fact]
+        public void AnAccountActiveElsewhereIsReported()
+        {
+            var plugins = new JObject { ["items"] = new JObject(), ["iperror"] = "203.0.113.9" };
+            using (StartGrantingServer(plugins, out string updateUrl))
+            using (var d = StartSkippingSignIn(updateUrl))
+            {
+                string url = "https://site.example/show/2";
+                Desktop.OnUI(d.Window, () => Clipboard.SetText(url));
+                Desktop.SaveAs(url, Desktop.NewOutputFile("show.mp4"));
+                var box = Desktop.WaitForForm(f => Desktop.TextOf(f).Contains("active at a different ip address - 203.0.113.9"));
+                Assert.Contains("Upgrade functionality will not be available.", Desktop.TextOf(box));
+                Assert.Equal("LetMeAtIt - Plugin Access Restricted", box.Text);
+                Desktop.Press(box, "OK");
+            }
+        }
+    }
+}
