@@ -32,15 +32,25 @@ namespace UpdateServer
             string server = $"http://127.0.0.1:{port}";
             new Thread(() =>
             {
-                while (listener.IsListening)
+                while (true)
                 {
+                    HttpListenerContext ctx;
                     try
                     {
-                        Answer(listener.GetContext(), server, dataFile);
+                        ctx = listener.GetContext();
+                    }
+                    catch (Exception)
+                    {
+                        // the server was stopped
+                        break;
+                    }
+                    try
+                    {
+                        Answer(ctx, server, dataFile);
                     }
                     catch (Exception e)
                     {
-                        // a stopped listener, or a client that went away
+                        // a client that went away
                         Console.WriteLine("Update server stand-in: " + e.Message);
                     }
                 }

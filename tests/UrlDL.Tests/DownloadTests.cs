@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using WinFormsDriver;
 
 namespace UrlDL.Tests
 {
@@ -76,22 +77,13 @@ namespace UrlDL.Tests
             {
                 string file = Desktop.NewOutputFile("file.bin");
                 var row = DownloadDirectly(d, server.Url, file);
-                WaitUntil(() => row.StatusText == "Having a rest - 17s", 5000);
+                Desktop.WaitUntil(() => row.StatusText == "Having a rest - 17s", 5000);
                 Assert.Empty(server.Ranges);
-                WaitUntil(() => row.IsDisposed, 30000);
+                Desktop.WaitUntil(() => row.IsDisposed, 30000);
                 Assert.Equal(server.Data, File.ReadAllBytes(file));
             }
         }
     
-        static void WaitUntil(Func<bool> condition, int timeoutMs = 30000)
-        {
-            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out");
-                Thread.Sleep(50);
-            }
-        }
 
         static long SizeOf(string file) => File.Exists(file) ? new FileInfo(file).Length : 0;
 
@@ -103,16 +95,16 @@ namespace UrlDL.Tests
             {
                 string file = Desktop.NewOutputFile("file.bin");
                 var row = DownloadDirectly(d, server.Url, file);
-                WaitUntil(() => SizeOf(file) > 500000);
+                Desktop.WaitUntil(() => SizeOf(file) > 500000);
                 Desktop.OnUI(row, () => Desktop.All(row).OfType<Button>().First(b => b.Text == "&Suspend").PerformClick());
-                WaitUntil(() => row.StatusText == "Suspended");
+                Desktop.WaitUntil(() => row.StatusText == "Suspended");
                 long suspendedAt = SizeOf(file);
                 Thread.Sleep(500);
                 Assert.Equal(suspendedAt, SizeOf(file));
                 Assert.True(suspendedAt < server.Data.Length);
 
                 Desktop.OnUI(row, () => Desktop.All(row).OfType<Button>().First(b => b.Text == "&Resume").PerformClick());
-                WaitUntil(() => row.IsDisposed);
+                Desktop.WaitUntil(() => row.IsDisposed);
                 Assert.Equal(server.Data, File.ReadAllBytes(file));
                 Assert.Equal(new[] { null, $"bytes={suspendedAt}-" }, server.Ranges);
             }
@@ -138,7 +130,7 @@ namespace UrlDL.Tests
                 string third = server.Url + "?third";
                 Copy(d, third);
                 Desktop.Press(Desktop.WaitForForm("Save " + third), "Cancel");
-                WaitUntil(() => row.IsDisposed);
+                Desktop.WaitUntil(() => row.IsDisposed);
                 Assert.Equal(server.Data, File.ReadAllBytes(file));
                 Assert.False(File.Exists(file + "2"));
                 Assert.Single(server.Ranges);

@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -8,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using WinFormsDriver;
 
 namespace UrlDL.Tests
 {
@@ -83,61 +83,11 @@ namespace SitePlugins
     }
 }";
 
-        static byte[] BuildPluginAssembly()
-        {
-            string output = Path.Combine(Path.GetTempPath(), "SitePlugins-" + Guid.NewGuid().ToString("N") + ".dll");
-            var options = new CompilerParameters(new[] { "System.dll", "System.Core.dll",
-                Path.Combine(Desktop.ProgramDir, "IURLDLPlugins.dll"), Path.Combine(Desktop.ProgramDir, "UrlDL.exe") }, output);
-            var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options, PluginSource);
-            Assert.False(result.Errors.HasErrors, string.Join("\n", result.Errors.Cast<CompilerError>()));
-            byte[] data = File.ReadAllBytes(output);
-            File.Delete(output);
-            return data;
-        }
-
-        /// <summary>
-        /// A server that answers every request with the stand-in's config plus the given plugins.
-        /// </summary>
-        static HttpListener StartGrantingServer(JObject plugins, out string updateUrl)
-        {
-            int port = TestServer.FreePort();
-            string server = $"http://127.0.0.1:{port}";
-            var data = JObject.Parse(File.ReadAllText(Path.Combine(Desktop.ProgramDir, "serverdata.json")).Replace("{server}", server));
-            var config = (JObject)data["config"];
-            config["userAllowed"] = "";
-            config["allowedTime"] = (ulong)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
-            config["recognisers"]["site"] = JArray.Parse(@"[ { ""upgrade"": false, ""regex"": ""^https?://site\\.example/"" } ]");
-            byte[] answer = Encoding.UTF8.GetBytes(new JObject { ["config"] = config, ["plugins"] = plugins }.ToString());
-            var listener = new HttpListener();
-            listener.Prefixes.Add(server + "/");
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var ctx = listener.GetContext();
-                        ctx.Response.OutputStream.Write(answer, 0, answer.Length);
-                        ctx.Response.Close();
-                    }
-                    catch (Exception) { }
-                }
-            }) { IsBackground = true }.Start();
-            updateUrl = server + "/update";
-            return listener;
-        }
-
         static Desktop StartSkippingSignIn(string updateUrl)
         {
             var d = new Desktop(updateUrl).Answer("Chrome Embedded Framework", "OK");
             Desktop.Press(Desktop.WaitForForm(f => f is CredentialForm), "Cancel");
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (!AppConfig.GetInstance().RawConfig.recognisers.ContainsKey("site"))
-            {
-                Assert.True(DateTime.UtcNow < until, "the server config was not applied");
-                Thread.Sleep(50);
-            }
+            Desktop.WaitUntil(() => AppConfig.GetInstance().RawConfig.recognisers.ContainsKey("site"));
             return d;
         }
 
@@ -148,10 +98,10 @@ namespace SitePlugins
             {
                 ["items"] = new JObject
                 {
-                    ["site"] = new JArray(new JObject { ["data"] = Convert.ToBase64String(BuildPluginAssembly()), ["config"] = "site-config" })
+                    ["site"] = new JArray(new JObject { ["data"] = Convert.ToBase64String(Desktop.Compile(PluginSource, "UrlDL.exe")), ["config"] = "site-config" })
                 }
             };
-            using (StartGrantingServer(plugins, out string updateUrl))
+            using (TestServer.StartGranting(plugins, out string updateUrl))
             using (var d = StartSkippingSignIn(updateUrl))
             {
                 var oldManager = d.Window.JobManager;
@@ -160,22 +110,13 @@ namespace SitePlugins
                 Desktop.OnUI(d.Window, () => Clipboard.SetText(url));
                 Desktop.SaveAs(url, file);
 
-                var until = DateTime.UtcNow.AddSeconds(20);
-                while (d.Window.JobManager == oldManager)
-                {
-                    Assert.True(DateTime.UtcNow < until, "the job manager was not switched");
-                    Thread.Sleep(50);
-                }
+                Desktop.WaitUntil(() => d.Window.JobManager != oldManager);
                 var manager = d.Window.JobManager.GetType();
                 Assert.Equal("SiteJobManager", manager.Name);
                 // the new manager took the job after the old one said it was not for it
-                until = DateTime.UtcNow.AddSeconds(10);
-                while (((System.Collections.Generic.List<string>)manager.GetField("Jobs").GetValue(null)).Count == 0)
-                {
-                    Assert.True(DateTime.UtcNow < until, "the new job manager got no job");
-                    Thread.Sleep(50);
-                }
-                Assert.Equal(new[] { url + " " + file }, (System.Collections.Generic.List<string>)manager.GetField("Jobs").GetValue(null));
+                var jobs = (System.Collections.Generic.List<string>)manager.GetField("Jobs").GetValue(null);
+                Desktop.WaitUntil(() => jobs.Count > 0);
+                Assert.Equal(new[] { url + " " + file }, jobs);
 
                 // the replacing types took the place of the ones they replace
                 var loaded = (System.Collections.Generic.List<string>)manager.GetField("Plugins").GetValue(null);
@@ -190,7 +131,7 @@ namespace SitePlugins
         public void AnAccountActiveElsewhereIsReported()
         {
             var plugins = new JObject { ["items"] = new JObject(), ["iperror"] = "203.0.113.9" };
-            using (StartGrantingServer(plugins, out string updateUrl))
+            using (TestServer.StartGranting(plugins, out string updateUrl))
             using (var d = StartSkippingSignIn(updateUrl))
             {
                 string url = "https://site.example/show/2";

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms;
 using IURLDLPlugins;
 using Xunit;
+using WinFormsDriver;
 
 namespace UrlDL.Tests
 {
@@ -36,21 +37,12 @@ namespace UrlDL.Tests
         {
             var d = new Desktop(updateUrl).Answer("Chrome Embedded Framework", "OK");
             Desktop.Press(Desktop.WaitForForm(f => f is CredentialForm), "Cancel");
-            WaitUntil(ServerConfigApplied);
+            Desktop.WaitUntil(ServerConfigApplied);
             return d;
         }
 
         static bool ServerConfigApplied() => AppConfig.GetInstance().RawConfig.version == 2;
 
-        static void WaitUntil(Func<bool> condition, int timeoutMs = 20000)
-        {
-            var until = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out");
-                Thread.Sleep(50);
-            }
-        }
 
         [Fact]
         public void SignInIsRefusedAndCancelGivesTheFreeVersion()
@@ -69,13 +61,15 @@ namespace UrlDL.Tests
 
                 Desktop.Type(prompt, "me@example.com", "secret");
                 Desktop.Press(prompt, "OK");
-                prompt = Desktop.WaitForForm(f => f is CredentialForm && Desktop.TextOf(f).Contains("Login error"));
+                var first = prompt;
+                Desktop.WaitUntil(() => first.IsDisposed);
+                prompt = Desktop.WaitForForm(f => f is CredentialForm);
                 Assert.Contains("Please try again or cancel for the free version", Desktop.TextOf(prompt));
                 Assert.Contains("USER_PASSWORD_AUTH sign-in refused", Desktop.TextOf(prompt));
                 Desktop.Press(prompt, "Cancel");
 
                 // the free version goes on with the server's config, and no token is kept
-                WaitUntil(ServerConfigApplied);
+                Desktop.WaitUntil(ServerConfigApplied);
                 Assert.Equal(StandInAgent, CommonNet.GetUserAgent());
                 Assert.Null(LMAILogin.GetTokens());
             }
@@ -94,7 +88,7 @@ namespace UrlDL.Tests
                 Assert.StartsWith("http://127.0.0.1:", config.UpgradeUrl);
 
                 // version 2 is newer than the one recorded, so it is saved without the user's data
-                WaitUntil(() => File.ReadAllText(local).Contains("\"version\":2"));
+                Desktop.WaitUntil(() => File.ReadAllText(local).Contains("\"version\":2"));
                 var saved = Common.ParseJSonText<LMAIConfig>(File.ReadAllText(local));
                 Assert.Equal(string.Empty, saved.userAllowed);
                 Assert.Equal(0UL, saved.allowedTime);
@@ -150,7 +144,7 @@ namespace UrlDL.Tests
 
                 // without an account the order page opens in the browser
                 Desktop.Press(nag, "Upgrade");
-                WaitUntil(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith("\n"));
+                Desktop.WaitUntil(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith("\n"));
                 string upgradeUrl = AppConfig.GetInstance().UpgradeUrl;
                 Assert.Equal(upgradeUrl + "?dortedex=on&jobman=on&from=l", File.ReadAllLines(opened).Single());
 
@@ -161,7 +155,7 @@ namespace UrlDL.Tests
                 Desktop.Press(nag, "Upgrade");
                 var failed = Desktop.WaitForForm(f => Desktop.TextOf(f).Contains("Automatic ordering failed"));
                 Desktop.Press(failed, "OK");
-                WaitUntil(() => File.ReadAllLines(opened).Length == 2);
+                Desktop.WaitUntil(() => File.ReadAllLines(opened).Length == 2);
                 Assert.Equal(AppConfig.GetInstance().AccountUrl + "?dortedex=on&jobman=on&from=l", File.ReadAllLines(opened).Last());
             }
         }

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.IO;
+using System.Text;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 
-namespace UrlDL.Tests
+namespace WinFormsDriver
 {
     /// <summary>
     /// Serves one file on 127.0.0.1, in 64 KiB pieces with a pause between them, honouring Range
@@ -27,11 +30,54 @@ namespace UrlDL.Tests
             return port;
         }
 
-        public TestServer(int size, int pauseMs)
+        /// <summary>
+        /// A server that answers every request with the stand-in's config plus the given plugins.
+        /// </summary>
+        public static HttpListener StartGranting(JObject plugins, out string updateUrl)
         {
-            Data = new byte[size];
+            int port = FreePort();
+            string server = $"http://127.0.0.1:{port}";
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(Desktop.ProgramDir, "serverdata.json")).Replace("{server}", server));
+            var config = (JObject)data["config"];
+            config["userAllowed"] = "";
+            config["allowedTime"] = (ulong)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+            config["recognisers"]["site"] = JArray.Parse(@"[ { ""upgrade"": false, ""regex"": ""^https?://site\\.example/"" } ]");
+            byte[] answer = Encoding.UTF8.GetBytes(new JObject { ["config"] = config, ["plugins"] = plugins }.ToString());
+            var listener = new HttpListener();
+            listener.Prefixes.Add(server + "/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    try
+                    {
+                        var ctx = listener.GetContext();
+                        ctx.Response.OutputStream.Write(answer, 0, answer.Length);
+                        ctx.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            updateUrl = server + "/update";
+            return listener;
+        }
+
+        public string ContentType;
+
+        public TestServer(int size, int pauseMs) : this(new byte[size], null)
+        {
             new Random(size).NextBytes(Data);
             PauseMs = pauseMs;
+        }
+
+        public TestServer(byte[] data, string contentType)
+        {
+            Data = data;
+            ContentType = contentType;
             int port = FreePort();
             Url = $"http://127.0.0.1:{port}/file.bin";
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -62,6 +108,8 @@ namespace UrlDL.Tests
                 resp.AddHeader("Content-Range", $"bytes {start}-{Data.Length - 1}/{Data.Length}");
             }
             resp.ContentLength64 = Data.Length - start;
+            if (ContentType != null)
+                resp.ContentType = ContentType;
             try
             {
                 for (int i = start; i < Data.Length; i += 65536)
