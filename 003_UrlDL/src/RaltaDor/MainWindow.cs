@@ -625,8 +625,8 @@ namespace RaltaDor
         #region Credentials Prompt code
         public Credentials PromptForCredentials(CredentialWindowParams windowParams)
         {
-            // Unless the dialog returns OK, the caller gets CANCELLED with empty strings.
-            var retVal = new Credentials() { result = CredentialResult.CANCELLED, firstText = string.Empty, secondText = string.Empty };
+            // Unless the dialog returns OK, the caller gets Cancel with empty strings.
+            var retVal = new Credentials() { result = CredentialResult.Cancel, firstText = string.Empty, secondText = string.Empty };
 
             Action a = () =>
             {

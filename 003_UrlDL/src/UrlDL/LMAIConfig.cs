@@ -1,4 +1,4 @@
-using IURLDLPlugins.LMAILogin;
+using static IURLDLPlugins.LMAILogin;
 using System.Collections.Generic;
 
 namespace UrlDL

@@ -10,7 +10,7 @@ namespace UrlDL
         /// given back through phIcon.
         /// </summary>
         [DllImport("comctl32.dll", EntryPoint = "LoadIconWithScaleDown", CharSet = CharSet.Unicode)]
-        internal static extern int LoadResIcon(IntPtr hMod, int name, int cx, int cy, out IntPtr phIcon);
+        internal static extern int LoadResIcon(IntPtr hMod, IntPtr name, int cx, int cy, out IntPtr phIcon);
 
         [DllImport("user32.dll", EntryPoint = "GetClipboardOwner", CharSet = CharSet.Unicode)]
         internal static extern IntPtr GetClipboardOwner();

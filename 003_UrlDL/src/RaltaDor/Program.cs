@@ -1,0 +1,37 @@
+using System;
+using System.Windows.Forms;
+using UrlDL;
+
+namespace RaltaDor
+{
+    static class Program
+    {
+        /// <summary>
+        /// The browser's start.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args)
+        {
+            // The same executable also serves as the CefSharp browser subprocess. A non-negative
+            // result means this process was one, so it exits with that code before any app setup.
+            var killSubProcess = CefSharp.BrowserSubprocess.SelfHost.Main(args);
+            if (killSubProcess >= 0)
+            {
+                Environment.Exit(killSubProcess);
+                return;
+            }
+            var si = new StartupInfo();
+            DebugLogger.Initialize();
+            IURLDLPlugins.Settings.Load(new System.Collections.Generic.Dictionary<string, object>
+            {
+                { IURLDLPlugins.Settings.TEMP_CODE_DIR, si.LauncherPath },
+                { IURLDLPlugins.Settings.TEMP_PLUGINS_DIR, si.PluginDir },
+            });
+            CefGlobal.Initialise();
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainWindow(new Settings(si.LauncherPath)));
+            CefGlobal.Shutdown();
+        }
+    }
+}
