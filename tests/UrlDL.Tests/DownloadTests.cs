@@ -10,7 +10,7 @@ namespace UrlDL.Tests
 {
     public class DownloadTests
     {
-        static Desktop StartWithoutServer(bool freshSettings = true)
+        internal static Desktop StartWithoutServer(bool freshSettings = true)
         {
             Environment.SetEnvironmentVariable("YTDL", null);
             Environment.SetEnvironmentVariable("YTDLP", null);

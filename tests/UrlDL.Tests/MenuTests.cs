@@ -15,15 +15,7 @@ namespace UrlDL.Tests
     /// </summary>
     public class MenuTests
     {
-        static Desktop Start(bool freshSettings = true)
-        {
-            Environment.SetEnvironmentVariable("YTDL", null);
-            Environment.SetEnvironmentVariable("YTDLP", null);
-            var d = new Desktop(freshSettings: freshSettings).Answer("Chrome Embedded Framework", "OK");
-            Desktop.Press(Desktop.WaitForForm(f => f is CredentialForm), "Cancel");
-            Desktop.Press(Desktop.WaitForForm(f => Desktop.TextOf(f).Contains("Could not contact the server")), "OK");
-            return d;
-        }
+        static Desktop Start(bool freshSettings = true) => DownloadTests.StartWithoutServer(freshSettings);
 
         static T Find<T>(Form form, string name) where T : Control =>
             Desktop.OnUI(form, () => (T)Desktop.All(form).First(c => c.Name == name));
