@@ -13,7 +13,7 @@ namespace RaltaDor
         public HelpWindow(string topic)
         {
             Text = "How To Use " + topic;
-            Size = new Size(600, 450);
+            Size = new Size(720, 450);
             Controls.Add(new TextBox
             {
                 Name = "helpText",
