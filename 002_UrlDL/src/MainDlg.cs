@@ -60,6 +60,10 @@ namespace UrlDL
             plugins.JobManagerChanged += Plugins_JobManagerChanged;
             plugins.InitialLoad(new List<Type> { typeof(zzzDirectDLPlugin), typeof(FreeJobManager) });
             plugins.SetRecognisers(AppConfig.GetInstance().RawConfig.recognisers);
+
+            // Mono raises Load while it makes a shown window's handle, before Invoke knows the
+            // window's thread: made here, the server load's account prompt is sent to this thread
+            CreateHandle();
         }
 
         internal IDLManager JobManager

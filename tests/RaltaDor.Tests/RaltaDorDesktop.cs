@@ -29,7 +29,7 @@ namespace WinFormsDriver
                 CefGlobal.Initialise();
                 initialised = true;
             }
-            Run(() => new MainWindow(new Settings(ProgramDir)));
+            Run(() => Program.CreateMainWindow(new Settings(ProgramDir)));
         }
     }
 }

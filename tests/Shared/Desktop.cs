@@ -44,7 +44,7 @@ namespace WinFormsDriver
                 {
                     mainForm = create();
                     StopCaretBlinking();
-                    mainForm.HandleCreated += (s, e) => created.Set();
+                    mainForm.Load += (s, e) => created.Set();
                     Application.Run(mainForm);
                 }
                 catch (Exception e)

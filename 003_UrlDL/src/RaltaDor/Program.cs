@@ -30,8 +30,20 @@ namespace RaltaDor
             CefGlobal.Initialise();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainWindow(new Settings(si.LauncherPath)));
+            Application.Run(CreateMainWindow(new Settings(si.LauncherPath)));
             CefGlobal.Shutdown();
+        }
+
+        /// <summary>
+        /// The main window, with its handle made. Mono raises Load while it makes a shown window's
+        /// handle, before Invoke knows the window's thread, so the account prompt of the server
+        /// load that Load starts would open on the worker thread.
+        /// </summary>
+        internal static MainWindow CreateMainWindow(Settings settings)
+        {
+            var window = new MainWindow(settings);
+            _ = window.Handle;
+            return window;
         }
     }
 }
