@@ -46,7 +46,8 @@ namespace UrlDL
                 stdOutString = pwo.SB.ToString();
             }
 
-            bool result = true;
+            // a "direct video" answer means a plain file link, whatever the exit code
+            bool result = stdOutString.ToLowerInvariant().IndexOf("direct video") == -1;
 
             if (exitCode == 1)
             {

@@ -10,10 +10,10 @@ namespace UrlDL.Tests
 {
     public class DownloadTests
     {
-        internal static Desktop StartWithoutServer(bool freshSettings = true)
+        internal static Desktop StartWithoutServer(bool freshSettings = true, string ytdlp = null)
         {
             Environment.SetEnvironmentVariable("YTDL", null);
-            Environment.SetEnvironmentVariable("YTDLP", null);
+            Environment.SetEnvironmentVariable("YTDLP", ytdlp);
             var desktop = new Desktop(freshSettings: freshSettings)
                 .Answer("Chrome Embedded Framework", "OK")
                 .Answer("Youtube-DL(P) was not found", "OK");
@@ -51,10 +51,13 @@ namespace UrlDL.Tests
         [Fact]
         public void ACopiedUrlIsDownloaded()
         {
+            // as the README starts it, with yt-dlp, which takes a file link for a direct video
             using (var server = new TestServer(300000, 400))
-            using (var d = StartWithoutServer())
+            using (var d = StartWithoutServer(ytdlp: "/usr/bin/yt-dlp").Answer("already exists", "OK"))
             {
+                // saved over a longer file, which the download replaces
                 string file = Desktop.NewOutputFile("file.bin");
+                File.WriteAllBytes(file, new byte[400000]);
                 var row = DownloadDirectly(d, server.Url, file);
                 for (int i = 0; i < 300 && !row.IsDisposed; i++)
                     Thread.Sleep(100);
