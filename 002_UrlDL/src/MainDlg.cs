@@ -38,6 +38,9 @@ namespace UrlDL
         internal MainDlg(StartupInfo startupInfo)
         {
             InitializeComponent();
+            // Mono raises Load while it makes a shown window's handle, before Invoke knows the
+            // window's thread: made here, the server load's account prompt is sent to this thread
+            CreateHandle();
             si = startupInfo;
             settings = new Settings(si.LauncherPath);
 
@@ -53,17 +56,18 @@ namespace UrlDL
             Dependencies.CheckForDependencies(settings, si);
             if ((Dependencies.GetInstalledFlags() & Dependencies.Installed.CEF) == 0)
             {
-                ThreadPool.QueueUserWorkItem(o => Dependencies.InstallCef());
+                // it downloads on Windows, so there it works on a worker; elsewhere it only shows a
+                // note, which Mono's modal boxes on two threads would lose the menu over
+                if (Common.DetermineOS() == Common.OS.Win)
+                    ThreadPool.QueueUserWorkItem(o => Dependencies.InstallCef());
+                else
+                    BeginInvoke(new Action(Dependencies.InstallCef));
             }
 
             plugins = new Plugins(si.PluginDir);
             plugins.JobManagerChanged += Plugins_JobManagerChanged;
             plugins.InitialLoad(new List<Type> { typeof(zzzDirectDLPlugin), typeof(FreeJobManager) });
             plugins.SetRecognisers(AppConfig.GetInstance().RawConfig.recognisers);
-
-            // Mono raises Load while it makes a shown window's handle, before Invoke knows the
-            // window's thread: made here, the server load's account prompt is sent to this thread
-            CreateHandle();
         }
 
         internal IDLManager JobManager

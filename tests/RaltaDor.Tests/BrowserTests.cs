@@ -62,6 +62,8 @@ namespace RaltaDor.Tests
             {
                 Assert.Contains("Starting Up. Please wait...", Desktop.TextOf(d.Window));
                 var prompt = Desktop.WaitForForm(f => f is CredentialForm);
+                // on the window's thread, not on the worker of the server load
+                Assert.True(d.RunsOnUIThread(prompt));
                 Assert.Contains("Email", Desktop.TextOf(prompt));
                 Desktop.Type(prompt, "me@example.com", "secret");
                 Desktop.Press(prompt, "OK");

@@ -44,7 +44,12 @@ namespace WinFormsDriver
                 {
                     mainForm = create();
                     StopCaretBlinking();
-                    mainForm.Load += (s, e) => created.Set();
+                    mainForm.Load += (s, e) =>
+                    {
+                        created.Set();
+                        // as on a slow machine, the workers that Load starts get ahead of the window
+                        Thread.Sleep(300);
+                    };
                     Application.Run(mainForm);
                 }
                 catch (Exception e)
@@ -159,6 +164,15 @@ namespace WinFormsDriver
         public static Form WaitForForm(string title, int timeoutMs = 20000) =>
             WaitForForm(f => f.Text == title, timeoutMs);
 
+        /// <summary>
+        /// Whether the window runs on the program's UI thread, once it knows its own thread.
+        /// </summary>
+        public bool RunsOnUIThread(Form form)
+        {
+            WaitUntil(() => form.InvokeRequired);
+            return OnUI(form, () => Thread.CurrentThread) == uiThread;
+        }
+
         public static bool IsOpen(Func<Form, bool> match)
         {
             return OpenForms().Any(match);
@@ -174,9 +188,24 @@ namespace WinFormsDriver
             }
         }
 
-        public static T OnUI<T>(Control c, Func<T> f) => (T)c.Invoke(f);
+        /// <summary>
+        /// Runs f on the control's UI thread. Mono drops the call when the window closes first,
+        /// so then this gives up rather than wait for ever.
+        /// </summary>
+        public static T OnUI<T>(Control c, Func<T> f)
+        {
+            if (!c.InvokeRequired)
+                return f();
+            IAsyncResult call = c.BeginInvoke(f);
+            while (!call.AsyncWaitHandle.WaitOne(100))
+            {
+                if (c.IsDisposed || !c.IsHandleCreated)
+                    throw new InvalidOperationException("the window closed");
+            }
+            return (T)c.EndInvoke(call);
+        }
 
-        public static void OnUI(Control c, Action a) => c.Invoke(a);
+        public static void OnUI(Control c, Action a) => OnUI(c, () => { a(); return true; });
 
         /// <summary>
         /// Presses the button with this caption (ignoring the access key marker).

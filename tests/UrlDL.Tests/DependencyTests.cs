@@ -88,10 +88,21 @@ namespace UrlDL.Tests
             File.Delete(marker);
             using (var d = new Desktop())
             {
-                Desktop.Press(Desktop.WaitForForm(f => f is CredentialForm), "Cancel");
+                // the account prompt and the note open together; a refused sign-in while both are open
+                var prompt = Desktop.WaitForForm(f => f is CredentialForm);
+                var note = Desktop.WaitForForm(f => Desktop.TextOf(f).Contains("requires the Chrome Embedded Framework"));
+                // the prompt runs on the main window's thread: on a worker, Mono lost the menu
+                Assert.True(d.RunsOnUIThread(prompt));
+                Desktop.Type(prompt, "me@example.com", "secret");
+                Desktop.Press(prompt, "OK");
+                Desktop.Press(Desktop.WaitForForm(f => f is CredentialForm && Desktop.TextOf(f).Contains("Login error")), "Cancel");
                 Desktop.Press(Desktop.WaitForForm(f => Desktop.TextOf(f).Contains("Could not contact the server")), "OK");
-                Desktop.Press(Desktop.WaitForForm(f => Desktop.TextOf(f).Contains("requires the Chrome Embedded Framework")), "OK");
+                Desktop.Press(note, "OK");
                 Desktop.WaitUntil(() => Settings.GetInstance().Get<int>("NoCEFPrompt") == 1);
+
+                // then the main window's menu still answers
+                d.ClickMenu("File", "Exit");
+                Desktop.WaitUntil(() => d.Window.IsDisposed);
             }
             Assert.Equal(1, new Settings(Desktop.ProgramDir).Get<int>("NoCEFPrompt"));
 
