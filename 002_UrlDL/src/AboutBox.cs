@@ -24,10 +24,8 @@ namespace UrlDL
 
 		void websiteLabel_LinkClicked(Object sender, LinkLabelLinkClickedEventArgs e)
 			{
-			// Opens the link text with the default handler. Close only frees the process handle.
-			var process = Process.Start(this.websiteLabel.Text);
-			if (process != null)
-				process.Close();
+			// Opens the link text with the desktop's default handler, also under Mono.
+			Common.LaunchUrl(this.websiteLabel.Text);
 			}
 
 

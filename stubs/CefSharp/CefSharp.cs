@@ -1,8 +1,8 @@
 // Stand-in for CefSharp, the Chromium browser (a renderer, not rebuilt here). The browser control
-// draws no page and fetches nothing: it shows the current address in a text box, and Enter there
-// loads the typed address. Loads keep a back/forward history and raise the address and loading
-// events; the request handler is asked about each load; cookies live in memory; scripts answer
-// null.
+// draws no page and fetches nothing: it fills its parent and shows the current address in a text
+// box, and Enter there loads the typed address. Loads keep a back/forward history and raise the
+// address and loading events; the request handler is asked about each load; cookies live in
+// memory; scripts answer null.
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -240,6 +240,8 @@ namespace CefSharp.WinForms
         public ChromiumWebBrowser(string address, IRequestContext context)
         {
             requestContext = context ?? RequestContext.Global;
+            // as the real control, it fills its parent
+            Dock = DockStyle.Fill;
             addressBox.Text = address;
             addressBox.KeyDown += (s, e) =>
             {

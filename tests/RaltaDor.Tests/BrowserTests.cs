@@ -203,6 +203,7 @@ namespace RaltaDor.Tests
                 d.ClickMenu("Help", "About RaltaDor");
                 var about = Desktop.WaitForForm(f => f is AboutBox);
                 Assert.Equal("Net4 Version 1.2 Build 14/06/26", TextOf(about, "versionBox"));
+                Assert.Equal(TextOf(about, "websiteLabel"), Desktop.ClickLink(about, "websiteLabel"));
                 Desktop.Press(about, "OK");
 
                 d.ClickMenu("Help", "How To Use RaltaDor");

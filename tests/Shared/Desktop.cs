@@ -106,6 +106,36 @@ namespace WinFormsDriver
         }
 
         /// <summary>
+        /// Puts the browser stand-in first on the PATH and returns the new file where it records
+        /// the addresses it opens.
+        /// </summary>
+        public static string RecordOpenedAddresses()
+        {
+            string opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            string browser = Path.GetFullPath(Path.Combine(ProgramDir, "..", "..", "..", "..", "..", "stubs", "browser"));
+            Environment.SetEnvironmentVariable("PATH", browser + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("URLDL_OPENED", opened);
+            return opened;
+        }
+
+        /// <summary>
+        /// Clicks the link of a link label, as a user would, and waits for the browser stand-in
+        /// to record the address it was handed, which it returns.
+        /// </summary>
+        public static string ClickLink(Form form, string labelName)
+        {
+            string opened = RecordOpenedAddresses();
+            OnUI(form, () =>
+            {
+                var label = All(form).OfType<LinkLabel>().Single(l => l.Name == labelName);
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(label, new object[] { new LinkLabelLinkClickedEventArgs(label.Links[0]) });
+            });
+            WaitUntil(() => File.Exists(opened) && File.ReadAllText(opened).EndsWith("\n"));
+            return File.ReadAllLines(opened).Single();
+        }
+
+        /// <summary>
         /// Mono's X11 driver blinks the text caret from a timer that draws with the caret's X
         /// graphics context even after a closing window has freed it, which now and then crashes
         /// the test host. A user of the tests needs no blinking caret.

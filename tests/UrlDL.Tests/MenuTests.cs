@@ -127,6 +127,7 @@ public class KeeperPlugin : IURLDLPlugin
                 d.ClickMenu("Help", "About");
                 var about = Desktop.WaitForForm(f => f is AboutBox);
                 Assert.Equal("Net4 Version 1.2 Build 14/06/26", TextOf(about, "versionBox"));
+                Assert.Equal(TextOf(about, "websiteLabel"), Desktop.ClickLink(about, "websiteLabel"));
                 Desktop.Press(about, "OK");
 
                 string log = Desktop.NewOutputFile("log.bin");

@@ -129,10 +129,7 @@ namespace UrlDL.Tests
         [Fact]
         public void UpgradeOrdersGoToTheBrowserOrAreRefusedAsUnpaid()
         {
-            string opened = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
-            string browser = Path.GetFullPath(Path.Combine(Desktop.ProgramDir, "..", "..", "..", "..", "..", "stubs", "browser"));
-            Environment.SetEnvironmentVariable("PATH", browser + ":" + Environment.GetEnvironmentVariable("PATH"));
-            Environment.SetEnvironmentVariable("URLDL_OPENED", opened);
+            string opened = Desktop.RecordOpenedAddresses();
             using (var d = StartAndSkipSignIn())
             {
                 d.ClickMenu("File", "Upgrade...");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -139,7 +140,16 @@ namespace UrlDL.Tests
                 var window = Desktop.WaitForForm(f => f is BrowserWindow);
                 var browser = Desktop.OnUI(window, () => Desktop.All(window).OfType<ChromiumWebBrowser>().Single());
                 Desktop.WaitUntil(() => Desktop.OnUI(window, () => browser.GetMainFrame().Url) == "https://login.example/start");
-                Desktop.OnUI(window, () => browser.Load("https://login.example/done"));
+                // the browser fills the window's page area
+                Assert.Equal(Desktop.OnUI(window, () => browser.Parent.ClientRectangle), Desktop.OnUI(window, () => browser.Bounds));
+                Assert.True(Desktop.OnUI(window, () => browser.Height) > 300);
+                // the user types the address into the stand-in's address box and presses Enter
+                Desktop.OnUI(window, () =>
+                {
+                    var box = Desktop.All(browser).OfType<TextBox>().Single();
+                    box.Text = "https://login.example/done";
+                    typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { new KeyEventArgs(Keys.Enter) });
+                });
                 var result = login.Result;
                 Assert.Equal(WinResult.OK, result.Outcome);
                 Assert.Equal("sid=abc", result.Cookies.Single().ToString());

@@ -25,11 +25,8 @@ namespace UrlDL
 
     private void websiteLabel_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
     {
-      // Process.Start may return null, and using accepts that.
-      using (var p = Process.Start(websiteLabel.Text))
-      {
-
-      }
+      // Opens the link text with the desktop's default handler, also under Mono.
+      IURLDLPlugins.Common.LaunchUrl(websiteLabel.Text);
     }
 
     private void AboutBox_Load(object sender, EventArgs e)
