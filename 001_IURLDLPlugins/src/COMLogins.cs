@@ -101,6 +101,16 @@ namespace IURLDLPlugins
 			public AuthTokens tokens;
 			public string errorMessage;
 		}
+
+		/// <summary>
+		/// The token endpoint's answer, under OAuth2's names.
+		/// </summary>
+		private class OAuthTokens
+		{
+			public string access_token;
+			public string id_token;
+			public string refresh_token;
+		}
 		
 		private void LoginHttp(string redirectLoc, string state, string codeChallenge)
 		{
@@ -143,17 +153,31 @@ namespace IURLDLPlugins
 				{
 					response = reader.ReadToEnd();
 				}
-				// The token endpoint's JSON fills LoginResult only through fields whose names
-				// match the response.
-				res = Common.ParseJSonText<LoginResult>(response);
+				// The token endpoint's OAuth2 fields become the tokens, as in the password sign-in.
+				var oauth = Common.ParseJSonText<OAuthTokens>(response);
+				if (oauth != null && !String.IsNullOrEmpty(oauth.access_token))
+				{
+					AuthTokens tokens = new AuthTokens();
+					tokens.authToken = oauth.access_token;
+					tokens.idToken = oauth.id_token;
+					tokens.refreshToken = oauth.refresh_token;
+					tokens.authExpiry = JWT.TokenToExpiryTime(tokens.authToken, JWT.TokenType.AuthToken);
+					tokens.idExpiry = JWT.TokenToExpiryTime(tokens.idToken, JWT.TokenType.AuthToken);
+					if (tokens.refreshToken != null)
+						tokens.refreshExpiry = JWT.TokenToExpiryTime(tokens.refreshToken, JWT.TokenType.RefreshToken);
+					res.tokens = tokens;
+				}
 				var debugStr = String.Format("Got response from token server: {0} chars", response.Length);
 				Trace.WriteLine(debugStr);
 			}
 			catch (WebException ex)
 			{
-				string response;
-				using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream()))
-					response = reader.ReadToEnd();				
+				// A timeout or a refused connection carries no response.
+				string response = null;
+				if (ex.Response != null)
+					using (StreamReader reader = new StreamReader(ex.Response.GetResponseStream()))
+						response = reader.ReadToEnd();
+				res.errorMessage = ex.Message;
 				var exMsg = Common.FormatException("getting manual oauth token", ex);
 				var debugStr = String.Format("Caught exception. Response from token server: {0}{1}Exception msg: {2}", response, Environment.NewLine, exMsg);
 				Trace.WriteLine(debugStr);
@@ -418,9 +442,9 @@ namespace IURLDLPlugins
 					}
 
 					LoginResult aresult = Login(creds);
-					// A failed login returns the previously read tokens, which may be null or
-					// expired.
-					if (aresult.tokens != null)
+					// A failed login, or none for want of UI services, returns the previously read
+					// tokens, which may be null or expired.
+					if (aresult != null && aresult.tokens != null)
 					{
 						tokens = aresult.tokens;
 					}

@@ -28,8 +28,9 @@ namespace IURLDLPlugins
 		private int flags;
 		
 		/// <summary>
-		/// Atomically clears the given bits and returns the flags as they were before. Exchange is
-		/// retried until the value it replaced equals the one the new value was computed from.
+		/// Atomically clears the given bits and returns the flags as they were before. The
+		/// compare-exchange is retried until the value it found equals the one the new value was
+		/// computed from, so a concurrent change is never overwritten.
 		/// </summary>
 		public int Clear(Flags f)
 		{
@@ -39,7 +40,7 @@ namespace IURLDLPlugins
 			int prev_flags;
 			
 			new_flags = old_flags & mask;
-			while ((prev_flags = Interlocked.Exchange(ref flags, new_flags)) != old_flags)
+			while ((prev_flags = Interlocked.CompareExchange(ref flags, new_flags, old_flags)) != old_flags)
 			{
 				new_flags = prev_flags & mask;
 				old_flags = prev_flags;
@@ -59,7 +60,7 @@ namespace IURLDLPlugins
 			int prev_flags;
 			
 			new_flags = old_flags | (int)f;
-			while ((prev_flags = Interlocked.Exchange(ref flags, new_flags)) != old_flags)
+			while ((prev_flags = Interlocked.CompareExchange(ref flags, new_flags, old_flags)) != old_flags)
 			{
 				new_flags = (int)f | prev_flags;
 				old_flags = prev_flags;
@@ -493,7 +494,7 @@ namespace IURLDLPlugins
 		{
 			// A "0x" or "0X" prefix is stripped; the cached string keeps the uppercase form.
 			hexString = hexString.ToUpperInvariant();
-			if (hexString.Length > 2 && hexString[1] == 'X')
+			if (hexString.Length >= 2 && hexString[1] == 'X')
 			{
 				hexString = hexString.Substring(2);
 			}

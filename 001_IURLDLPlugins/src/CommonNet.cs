@@ -34,8 +34,8 @@ namespace IURLDLPlugins {
             byte[] result = null;
             try {
                 // A MemoryStream input is read in place from its current position; any other
-                // stream must support Length, since its size seeds the copy buffer.
-                MemoryStream workPad = stream is MemoryStream ms ? ms : new MemoryStream((int)stream.Length);
+                // stream is copied, its size seeding the copy buffer when it has one.
+                MemoryStream workPad = stream is MemoryStream ms ? ms : new MemoryStream(stream.CanSeek ? (int)stream.Length : 0);
                 if (stream != workPad) {
                     stream.CopyTo(workPad);
                     workPad.Position = 0;

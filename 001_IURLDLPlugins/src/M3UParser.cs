@@ -9,8 +9,7 @@ namespace IURLDLPlugins
     public partial class M3UParser
     {
         /// <summary>
-        /// Playlist text split on '\n' only, so a line can keep a trailing '\r'; every check below
-        /// either trims or uses a regex that tolerates it.
+        /// Playlist text split into lines, with CRLF line ends read as '\n'.
         /// </summary>
         private string[] lines;
         Regex keyAndIV, bandwidth, resolution;
@@ -38,9 +37,10 @@ namespace IURLDLPlugins
         public M3UParser(string m3uText)
         {
             // Group 1 is the key URI and group 2 the optional hex IV without its 0x prefix; for
-            // example URI="k.bin",IV=0x1F gives "k.bin" and "1F".
-            keyAndIV = new Regex("URI=\"([^\"]+)\"(?:,IV=0x([a-zA-Z0-9]+))?");
-            bandwidth = new Regex("BANDWIDTH=([0-9]+)");
+            // example #EXT-X-KEY:URI="k.bin",IV=0x1F gives "k.bin" and "1F". AVERAGE-BANDWIDTH
+            // is not BANDWIDTH.
+            keyAndIV = new Regex("#EXT-X-KEY:.*URI=\"([^\"]+)\"(?:,IV=0x([a-zA-Z0-9]+))?");
+            bandwidth = new Regex("(?<!-)BANDWIDTH=([0-9]+)");
             resolution = new Regex("RESOLUTION=([0-9]+x[0-9]+)");
             ResetContent(m3uText);
         }
@@ -78,8 +78,8 @@ namespace IURLDLPlugins
             int partStartNum = 0;
             foreach (string oneLine in lines)
             {
-                // Any line holding URI="..." matches here, not only key lines, and is then never
-                // treated as a media line.
+                // Only key lines match here; other tags with a URI, such as #EXT-X-MAP, are
+                // comments.
                 Match match = keyAndIV.Match(oneLine);
                 if (match.Success)
                 {
@@ -321,7 +321,7 @@ namespace IURLDLPlugins
 
         public void ResetContent(string m3uText)
         {
-            lines = m3uText.Split(new char[] { '\n' });
+            lines = m3uText.Replace("\r\n", "\n").Split(new char[] { '\n' });
         }
     }
 }

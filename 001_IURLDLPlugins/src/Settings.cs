@@ -106,8 +106,10 @@ namespace IURLDLPlugins {
         }
 
         public static Dictionary<string, object> GetSettingToSave() {
-            // The copy is taken without the lock, so a concurrent Set can break the enumeration.
-            Dictionary<string, object> result = new(settingsMap);
+            Dictionary<string, object> result;
+            lock (settingsMap) {
+                result = new(settingsMap);
+            }
             List<string> keyList = new(result.Keys);
             foreach (string key in keyList) {
                 // StartsWith is culture-sensitive here; the keys are ASCII, so the prefix test

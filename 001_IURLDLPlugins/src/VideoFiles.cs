@@ -464,9 +464,9 @@ namespace IURLDLPlugins
         private bool HasEmbeddedSubs()
         {
             // Only two sample parts, at the half and quarter points, are probed rather than the
-            // whole video. With numParts of 1 the second index is 0.
-            var fi1 = GetLocalPartFileName(numParts / 2);
-            var fi2 = GetLocalPartFileName(numParts / 4);
+            // whole video. Parts are numbered from 1, so a short video probes part 1.
+            var fi1 = GetLocalPartFileName(Math.Max(1, numParts / 2));
+            var fi2 = GetLocalPartFileName(Math.Max(1, numParts / 4));
             
             return ExtractSubs(fi1, true) || ExtractSubs(fi2, true);
         }
@@ -508,9 +508,9 @@ namespace IURLDLPlugins
         }
 
         /// <summary>
-        /// The return value is inverted: true means the MP4 conversion failed, and false means it
-        /// succeeded or was skipped because TS output was requested. Merge failures are logged
-        /// only, 3 times, and the code then carries on.
+        /// The return value is inverted: true means the merge or the MP4 conversion failed, and
+        /// false means it succeeded or was skipped because TS output was requested. A merge is
+        /// tried 3 times; when all fail, the parts are kept.
         /// </summary>
         public bool DoConcat()
         {
@@ -531,6 +531,8 @@ namespace IURLDLPlugins
                     Common.DeleteFileLoop(fullTsFile);
                     string msg4 = Common.FormatException("TSMerging", x);
                     Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg4));
+                    if (attempt == 2)
+                        return true;
                     continue;
                 }
                 break;

@@ -60,6 +60,10 @@ namespace IURLDLPlugins.Tests
             zipped.Position = 0;
             Assert.Equal("{\"a\":1}", CommonNet.GetMaybeGzippedStringResponse(zipped, Encoding.UTF8));
             Assert.Equal("ok", CommonNet.GetMaybeGzippedStringResponse(new MemoryStream(Encoding.UTF8.GetBytes("ok")), Encoding.UTF8));
+
+            // a stream without a length, as a network response is
+            using (var unzipping = new GZipStream(new MemoryStream(zipped.ToArray()), CompressionMode.Decompress))
+                Assert.Equal("{\"a\":1}", CommonNet.GetMaybeGzippedStringResponse(unzipping, Encoding.UTF8));
         }
 
         [Fact]
@@ -80,6 +84,19 @@ namespace IURLDLPlugins.Tests
             Assert.Equal(3, st.Clear(JobStatus.Flags.SuspendRequested));
             Assert.False(st.IsSet(JobStatus.Flags.SuspendRequested));
             Assert.True(st.IsSet(JobStatus.Flags.CancelRequested));
+
+            // suspend and cancel set and cleared from two threads at once keep each other's bits
+            var shared = new JobStatus();
+            System.Threading.Tasks.Task Toggle(JobStatus.Flags f) => System.Threading.Tasks.Task.Run(() =>
+            {
+                for (int i = 0; i < 200000; i++)
+                {
+                    Assert.Equal(0, shared.Or(f) & (int)f);
+                    Assert.NotEqual(0, shared.Clear(f) & (int)f);
+                }
+            });
+            Assert.True(System.Threading.Tasks.Task.WaitAll(new[] { Toggle(JobStatus.Flags.SuspendRequested), Toggle(JobStatus.Flags.CancelRequested) }, 20000));
+            Assert.Equal("None", shared.ToString());
         }
 
         [Fact]

@@ -36,6 +36,9 @@ namespace IURLDLPlugins.Tests
             Assert.Null(login.GetValidAuthTokens(new RecordingJobUI(), "Please log in"));
             // a refused login leaves the tokens that were read: none
             Assert.Null(login.GetValidAuthTokens(new RecordingJobUI { CredentialAnswer = CredentialResult.OK }, "Please log in"));
+            // and so does a host that gives no UI services
+            Settings.RemoveSetting(Settings.TEMP_PLUGIN_UI_SERVICES);
+            Assert.Null(login.GetValidAuthTokens(new RecordingJobUI { CredentialAnswer = CredentialResult.OK }, "Please log in"));
         }
 
         [Fact]

@@ -34,6 +34,13 @@ namespace IURLDLPlugins.Tests
             Assert.Equal("https://keys.example/key2.bin", groups[2].keyUrl);
             Assert.Null(groups[2].IV);
             Assert.Equal(4, groups[2].partStartNum);
+
+            // Windows line ends, and an init-segment map that is no key
+            groups.Clear();
+            string crlf = "#EXTM3U\r\n#EXT-X-MAP:URI=\"init.mp4\"\r\n#EXTINF:10,\r\nhttps://cdn.example/a.ts\r\n#EXTINF:10,\r\nb.ts\r\n";
+            Assert.Equal(2, new M3UParser(crlf).GetKeyAndParts("https://media.example/v/", ref groups));
+            Assert.Null(Assert.Single(groups).keyUrl);
+            Assert.Equal(new[] { "https://cdn.example/a.ts", "https://media.example/v/b.ts" }, groups[0].parts);
         }
 
         const string Master = "#EXTM3U\n" +

@@ -120,6 +120,13 @@ namespace IURLDLPlugins.Tests
             string readme = File.ReadAllText(Path.Combine(dir, "readme_bad.txt"));
             Assert.Contains("FFMPEG failed to convert to MP4", readme);
             Assert.Equal("See " + Path.Combine(dir, "readme_bad.txt"), Assert.Single(ui.Errors));
+
+            // a merge that can't write its output keeps the parts
+            vf = new VideoFiles(ui, "kept", dir, Path.Combine(dir, "kept.mp4"), 1, "test");
+            WritePart(vf, 1, new byte[] { 1, 2, 3, 4 });
+            Directory.CreateDirectory(Path.Combine(dir, "kept.ts"));
+            Assert.True(vf.DoConcat());
+            Assert.True(vf.DoesFileExist(1));
         }
 
         [Fact]
