@@ -285,7 +285,9 @@ namespace UrlDL
                 
                 cefCookie.HttpOnly = cookie.HttpOnly;
 
-                this.cookieManager.SetCookie(cookie.Domain, cefCookie, new CookieSetCallback(cookie,counter));
+                // The browser takes the address that the cookie belongs to, not its bare domain.
+                string cookieUrl = (cookie.Secure ? "https://" : "http://") + cookie.Domain.TrimStart('.') + cookie.Path;
+                this.cookieManager.SetCookie(cookieUrl, cefCookie, new CookieSetCallback(cookie,counter));
                 }
 
             // Polls every 100 ms, at most 16 times (about 1.6 s), then carries on even if some

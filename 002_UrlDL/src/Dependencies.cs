@@ -255,6 +255,7 @@ namespace UrlDL
                     if (b == 0x2)
                     {
                         Trace.WriteLine("Dependencies: Requires cef update but temp file has success/no-can-do marker, assuming someone else is doing it");
+                        tfStreamStart.Dispose();
                         return;
                     }
 
@@ -357,10 +358,13 @@ namespace UrlDL
                 // The old runtime directory is removed before unpacking so files from a previous
                 // runtime are not left behind. Delete failures are ignored.
                 DeleteDirectory(cefDir);
-                UnzipStream(dataStream, cefDir, fileName);
+                if (!UnzipStream(dataStream, cefDir, fileName))
+                {
+                    return;
+                }
 
                 // The marker file is written last, so CheckForCef105 only sees the runtime as
-                // installed once the unpack has completed.
+                // installed once the unpack has completed without a failed entry.
                 File.WriteAllText(Path.Combine(cefDir, fileName), "1");
             }
 
@@ -382,9 +386,13 @@ namespace UrlDL
 
             return dlZip;
         }
-        internal static void UnzipStream(Stream dataStream, string outputDir, string what)
+        /// <summary>
+        /// Returns false when an entry could not be written.
+        /// </summary>
+        internal static bool UnzipStream(Stream dataStream, string outputDir, string what)
         {
             Trace.WriteLine(string.Format("Unzip: Unzipping {0}", what));
+            bool allWritten = true;
             
             string baseDir = Path.GetFullPath(outputDir);
             // The trailing separator matters in the containment check. With base C:\a\cef the
@@ -418,8 +426,8 @@ namespace UrlDL
 
                     Trace.WriteLine(string.Format("Unzip: Found {0} in {1}", name, what));
 
-                    // A failure writing one entry is logged, and the remaining entries are still
-                    // extracted.
+                    // A failure writing one entry is logged and reported in the result, and the
+                    // remaining entries are still extracted.
                     try
                     {
                         using (FileStream outstream = File.Create(destPath))
@@ -430,9 +438,11 @@ namespace UrlDL
                     catch (Exception exx)
                     {
                         Trace.WriteLine(string.Format("Unzip: Caught exception {0} unzipping {1} in {2}", exx.Message, name, what));
+                        allWritten = false;
                     }
                 }
             }
+            return allWritten;
         }
 
         static void DeleteDirectory(string dir)

@@ -234,9 +234,6 @@ namespace UrlDL
         {
             try
             {
-                // the save dialog asked before overwriting: the download replaces the file, where
-                // the direct download appends to it to resume
-                File.Delete(file);
                 try
                 {
                     jobManager.CreateJob(url, file);

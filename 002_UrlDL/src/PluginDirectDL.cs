@@ -82,7 +82,7 @@ namespace UrlDL
             HttpWebRequest req = CommonNet.CreateHttpWebRequest(url);
 
             // A nonzero gotSoFar means a resumed run. The request asks for the rest of the file,
-            // and the data is appended to the existing file.
+            // and the data is appended to the existing file; a fresh run replaces the file.
             if (gotSoFar > 0)
             {
                 AddRangeHeader(req, gotSoFar);
@@ -91,12 +91,18 @@ namespace UrlDL
             }
 
             HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
+            // A server that ignores the range sends the whole file, which then starts afresh.
+            if (gotSoFar > 0 && resp.StatusCode != HttpStatusCode.PartialContent)
+            {
+                gotSoFar = 0;
+            }
 
-            // The size is taken only on the first run. A resumed response's ContentLength covers
-            // only the remainder. A missing length (-1) becomes 0, which means unknown size.
+            // The size is taken on the first run that reports it. A resumed response's
+            // ContentLength covers only the remainder, so what was saved before is added. A
+            // missing length (-1) becomes 0, which means unknown size.
             if (totalSize == 0)
             {
-                totalSize = resp.ContentLength < 0 ? 0 : resp.ContentLength;
+                totalSize = resp.ContentLength < 0 ? 0 : resp.ContentLength + gotSoFar;
             }
             bool unknownSize = (totalSize == 0);
 
@@ -106,7 +112,7 @@ namespace UrlDL
             int           loop          = 1;
 
             using (Stream responseStream = resp.GetResponseStream())
-            using (FileStream localStream = new FileStream(file, FileMode.Append, FileAccess.Write))
+            using (FileStream localStream = new FileStream(file, gotSoFar > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write))
             {
                 byte[] buf = new byte[65536];
 

@@ -181,6 +181,12 @@ namespace UrlDL
                         if (plugin != null)
                         {
                             IURLDLPlugin oldPlugin = ReplacePlugin(t, type.Replacing, plugin);
+                            // A plugin loaded after the job manager gets it here; a new manager
+                            // reaches every plugin through UpdateJobManagers below.
+                            if (jobManager is IJobManager jm && plugin is IURLDLPluginExt ext)
+                            {
+                                ext.SetJobManager(jm);
+                            }
                             var pInfo = plugin.Info;
                             // For performance reasons we keep a tag list of the currently loaded plugins
                             newTags.Add(pInfo.tag.ToLowerInvariant());

@@ -56,10 +56,10 @@ namespace UrlDL
                 string lowerOutput = stdOutString.ToLowerInvariant();
                 int testIdxUnsupported = lowerOutput.IndexOf("unsupported");
                 int testIdxDirectVideo = lowerOutput.IndexOf("direct video");
-                int testIdxUnknown = lowerOutput.IndexOf("unknown") + lowerOutput.IndexOf("[general]");
+                bool testUnknown = (lowerOutput.IndexOf("unknown") != -1) && (lowerOutput.IndexOf("[general]") != -1);
                 bool testError = ((lowerOutput.IndexOf("[generic]") != -1) && (lowerOutput.IndexOf("error") != -1));
 
-                if ((testIdxUnsupported != -1) || (testIdxDirectVideo != -1) || testIdxUnknown > 0 || testError)
+                if ((testIdxUnsupported != -1) || (testIdxDirectVideo != -1) || testUnknown || testError)
                 {
                     result = false;
                 }

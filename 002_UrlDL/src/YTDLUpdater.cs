@@ -52,6 +52,8 @@ namespace UrlDL
             else
             {
                 Trace.WriteLine($"LMAIYTDL: Got to StartUpdate but ytdlExe file was empty ({String.IsNullOrEmpty(ytdlExe)}) or '{ytdlExe}' did not exist");
+                // nothing to wait for
+                Interlocked.Increment(ref numUpdated);
             }
         }
 
@@ -76,16 +78,21 @@ namespace UrlDL
                     s.Set(YTDL_LAST_UPDATE_ATTEMPT, now);
                 }
                 Dependencies.Installed inst = Dependencies.GetInstalledFlags();
+                // A downloader that is not installed has no update to wait for.
                 if ((inst & Dependencies.Installed.YOUTUBE_DL) != 0)
                 {
                     string youtubedl = Environment.GetEnvironmentVariable("YTDL");
                     StartUpdate(youtubedl);
                 }
+                else
+                    Interlocked.Increment(ref numUpdated);
                 if ((inst & Dependencies.Installed.YOUTUBE_DLP) != 0)
                 {
                     string youtubedlp = Environment.GetEnvironmentVariable("YTDLP");
                     StartUpdate(youtubedlp);
                 }
+                else
+                    Interlocked.Increment(ref numUpdated);
             }
             else
             {

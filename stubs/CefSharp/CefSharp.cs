@@ -147,6 +147,9 @@ namespace CefSharp
 
         public bool SetCookie(string url, Cookie cookie, ISetCookieCallback callback)
         {
+            // as the browser does, a cookie needs the valid address that it belongs to
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri address) || !address.Scheme.StartsWith("http"))
+                return false;
             lock (store)
             {
                 store.RemoveAll(c => c.Name == cookie.Name && c.Domain == cookie.Domain && c.Path == cookie.Path);

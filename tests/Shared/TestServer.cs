@@ -11,7 +11,7 @@ namespace WinFormsDriver
 {
     /// <summary>
     /// Serves one file on 127.0.0.1, in 64 KiB pieces with a pause between them, honouring Range
-    /// requests, and records the Range header of each request.
+    /// requests unless IgnoreRange is set, and records the Range header of each request.
     /// </summary>
     class TestServer : IDisposable
     {
@@ -19,6 +19,7 @@ namespace WinFormsDriver
         public readonly byte[] Data;
         public readonly List<string> Ranges = new List<string>();
         public int PauseMs;
+        public bool IgnoreRange;
         public string Url;
 
         public static int FreePort()
@@ -31,9 +32,10 @@ namespace WinFormsDriver
         }
 
         /// <summary>
-        /// A server that answers every request with the stand-in's config plus the given plugins.
+        /// A server that answers every request with the stand-in's config plus the given plugins,
+        /// or the later plugins when those are asked for.
         /// </summary>
-        public static HttpListener StartGranting(JObject plugins, out string updateUrl)
+        public static HttpListener StartGranting(JObject plugins, out string updateUrl, JObject laterPlugins = null)
         {
             int port = FreePort();
             string server = $"http://127.0.0.1:{port}";
@@ -43,6 +45,7 @@ namespace WinFormsDriver
             config["allowedTime"] = (ulong)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             config["recognisers"]["site"] = JArray.Parse(@"[ { ""upgrade"": false, ""regex"": ""^https?://site\\.example/"" } ]");
             byte[] answer = Encoding.UTF8.GetBytes(new JObject { ["config"] = config, ["plugins"] = plugins }.ToString());
+            byte[] laterAnswer = Encoding.UTF8.GetBytes(new JObject { ["config"] = config, ["plugins"] = laterPlugins }.ToString());
             var listener = new HttpListener();
             listener.Prefixes.Add(server + "/");
             listener.Start();
@@ -53,7 +56,8 @@ namespace WinFormsDriver
                     try
                     {
                         var ctx = listener.GetContext();
-                        ctx.Response.OutputStream.Write(answer, 0, answer.Length);
+                        byte[] body = ctx.Request.Url.Query == "?plugs=later" ? laterAnswer : answer;
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
                         ctx.Response.Close();
                     }
                     catch (Exception)
@@ -100,6 +104,8 @@ namespace WinFormsDriver
         {
             string range = ctx.Request.Headers["Range"];
             lock (Ranges) Ranges.Add(range);
+            if (IgnoreRange)
+                range = null;
             int start = range == null ? 0 : int.Parse(range.Substring("bytes=".Length).TrimEnd('-'));
             var resp = ctx.Response;
             if (range != null)

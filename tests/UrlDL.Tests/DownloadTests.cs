@@ -90,10 +90,13 @@ namespace UrlDL.Tests
 
         static long SizeOf(string file) => File.Exists(file) ? new FileInfo(file).Length : 0;
 
-        [Fact]
-        public void ASuspendedDownloadResumesWithARangeRequest()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ASuspendedDownloadResumesWithARangeRequest(bool serverIgnoresRange)
         {
-            using (var server = new TestServer(4000000, 40))
+            // a server that ignores the range sends the whole file again
+            using (var server = new TestServer(4000000, 40) { IgnoreRange = serverIgnoresRange })
             using (var d = StartWithoutServer())
             {
                 string file = Desktop.NewOutputFile("file.bin");

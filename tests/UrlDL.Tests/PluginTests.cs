@@ -37,6 +37,16 @@ namespace SitePlugins
         protected abstract string Tag { get; }
     }
 
+#if LATER
+    public class LaterPlugin : Base, IURLDLPluginExt
+    {
+        public static IJobManager JobManager;
+        public LaterPlugin(Common.PluginConfig config) { }
+        protected override string Tag => ""later"";
+        public void SetJobManager(IJobManager jm) { JobManager = jm; }
+        public void JobStopped(IURLDLJob job) { }
+    }
+#else
     public class SitePlugin : Base
     {
         public SitePlugin(Common.PluginConfig config) { }
@@ -56,12 +66,14 @@ namespace SitePlugins
         protected override string Tag => ""betterdirect"";
     }
 
-    public class SiteJobManager : IDLManager
+    public class SiteJobManager : IDLManager, IJobManager
     {
         public static List<string> Jobs = new List<string>();
         public static List<string> Plugins = new List<string>();
+        public static IPluginManager PluginManager;
         public SiteJobManager(Common.PluginConfig config) { }
-        public void Initialise(IPluginManager pluginMan, IJobUIManager uiCreator) { pluginMan.GetPlugins().ForEach(p => Plugins.Add(p.Name)); }
+        public void Initialise(IPluginManager pluginMan, IJobUIManager uiCreator) { PluginManager = pluginMan; pluginMan.GetPlugins().ForEach(p => Plugins.Add(p.Name)); }
+        public void CreateNewJobs(NewJobDetails[] jobs) { }
         public void CreateJob(string url, string outputFile) { Jobs.Add(url + "" "" + outputFile); }
         public void ResumeJob(object jobToken) { }
         public void SuspendJob(object jobToken) { }
@@ -81,6 +93,7 @@ namespace SitePlugins
             new TypeReplacement(typeof(SiteJobManager), Type.GetType(""UrlDL.FreeJobManager, UrlDL"")),
         };
     }
+#endif
 }";
 
         static Desktop StartSkippingSignIn(string updateUrl)
@@ -101,7 +114,9 @@ namespace SitePlugins
                     ["site"] = new JArray(new JObject { ["data"] = Convert.ToBase64String(Desktop.Compile(PluginSource, "UrlDL.exe")), ["config"] = "site-config" })
                 }
             };
-            using (TestServer.StartGranting(plugins, out string updateUrl))
+            // a plugin that the new job manager asks for later
+            var later = new JObject { ["items"] = new JObject { ["later"] = new JArray(new JObject { ["data"] = Convert.ToBase64String(Desktop.Compile("#define LATER" + PluginSource, "UrlDL.exe")) }) } };
+            using (TestServer.StartGranting(plugins, out string updateUrl, later))
             using (var d = StartSkippingSignIn(updateUrl))
             {
                 var oldManager = d.Window.JobManager;
@@ -124,6 +139,12 @@ namespace SitePlugins
                 var config = (IURLDLPlugins.Common.PluginConfig)manager.Assembly.GetType("SitePlugins.SitePlusPlugin").GetField("Config").GetValue(null);
                 Assert.Equal("site-config", config.configText);
                 Assert.Equal("site-config", config.childConfig.configText);
+
+                // a plugin loaded later gets the job manager too
+                var pluginManager = (IPluginManager)manager.GetField("PluginManager").GetValue(null);
+                Assert.True(Desktop.OnUI(d.Window, () => pluginManager.EnsurePlugin("later", d.Window)));
+                var laterPlugin = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("SitePlugins.LaterPlugin")).Single(t => t != null);
+                Assert.Same(d.Window.JobManager, laterPlugin.GetField("JobManager").GetValue(null));
             }
         }
 
