@@ -382,7 +382,7 @@ namespace RaltaDor
                     // 3 tries - 250ms sleep between each
                     const int NUM_TRIES = 3;
                     // There are up to 3 attempts with a 250ms sleep after each failure, blocking
-                    // the UI thread for at most 750ms. A final failure is only traced.
+                    // the UI thread for at most 750ms. A final failure is shown to the user.
                     for (int tryCnt = 0; tryCnt < NUM_TRIES; tryCnt++)
                     {
                         try
@@ -393,6 +393,8 @@ namespace RaltaDor
                         catch (Exception x)
                         {
                             Trace.WriteLine(string.Format("MainDlg: Caught exception {0} trying to dump debuglog", x.Message));
+                            if (tryCnt == NUM_TRIES - 1)
+                                MessageBox.Show(owner, $"Could not save the log to '{sfd.FileName}'.{Environment.NewLine}Error: {x.Message}", "RaltaDor", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                             Thread.Sleep(250);
                         }
                     }
@@ -537,7 +539,7 @@ namespace RaltaDor
                     ilg.Emit(OpCodes.Call, trampolineMI);
                     ilg.Emit(OpCodes.Ret);
 
-                    theEvent.AddEventHandler(this, handler.CreateDelegate(theEvent.EventHandlerType));
+                    theEvent.AddEventHandler(this, handler.CreateDelegate(theEvent.EventHandlerType, this));
                 }
                 #endregion
             }

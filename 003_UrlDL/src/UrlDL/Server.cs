@@ -76,8 +76,8 @@ namespace UrlDL
                 string uiPrompt = "Please enter your LMAI Account details";
                 bool bContinue = true;
                 bool bUsedSaved = true;
-                // Loops until a login succeeds or the user cancels the prompt. A failed login that
-                // returns null leaves the loop running and retries with the same credentials.
+                // Loops until a login succeeds or the user cancels the prompt. A failed login, or
+                // none (null), deletes saved credentials, so the next pass prompts.
                 while (bContinue)
                 {
                     var creds = Common.Login.LoadSavedCredentials(credsFile);
@@ -116,9 +116,9 @@ namespace UrlDL
                                 Common.Login.SaveCredentials(creds, credsFile);
                             }
                         }
-                        else if (loginRes != null)
+                        else
                         {
-                            uiPrompt = $"Login error: {loginRes.errorMessage}{Environment.NewLine}Please try again or cancel for the free version";
+                            uiPrompt = $"Login error: {loginRes?.errorMessage}{Environment.NewLine}Please try again or cancel for the free version";
                             if (bUsedSaved)
                             {
                                 Common.DeleteFileLoop(credsFile);

@@ -167,9 +167,8 @@ namespace UrlDL
                     hashbytes = hashfunc.ComputeHash(jsonbytes);
                 }
 
-                // OpenWrite does not truncate, so a shorter new payload leaves old trailing bytes
-                // after the compressed stream.
-                using (var output = File.OpenWrite(settingsFile))
+                // Create truncates, so a shorter new payload leaves no old trailing bytes.
+                using (var output = File.Create(settingsFile))
                 {
                     // The writers are disposed innermost first, which flushes the text and then
                     // the Deflate block before the file closes.

@@ -57,9 +57,9 @@ namespace UrlDL
 
       var versionFile = Path.Combine(launcherPath, "AppVer.txt");
       var buildVersionStr = File.ReadAllText(versionFile);
-      // The file must hold a decimal number that fits in a ulong, or this throws. It is read
-      // before the directory checks, so a missing file fails first.
-      ulong appBuildVersion = Convert.ToUInt64(buildVersionStr, 10);
+      // The file must hold a decimal number that fits in a ulong, with a line end or not, or
+      // this throws. It is read before the directory checks, so a missing file fails first.
+      ulong appBuildVersion = Convert.ToUInt64(buildVersionStr.Trim(), 10);
 
       AppBuildVersion = appBuildVersion;
 
