@@ -52,7 +52,7 @@ namespace UrlDL
             else
             {
                 Trace.WriteLine($"LMAIYTDL: Got to StartUpdate but ytdlExe file was empty ({String.IsNullOrEmpty(ytdlExe)}) or '{ytdlExe}' did not exist");
-                // nothing to wait for
+                // There is nothing to wait for.
                 Interlocked.Increment(ref numUpdated);
             }
         }
@@ -85,14 +85,18 @@ namespace UrlDL
                     StartUpdate(youtubedl);
                 }
                 else
+                {
                     Interlocked.Increment(ref numUpdated);
+                }
                 if ((inst & Dependencies.Installed.YOUTUBE_DLP) != 0)
                 {
                     string youtubedlp = Environment.GetEnvironmentVariable("YTDLP");
                     StartUpdate(youtubedlp);
                 }
                 else
+                {
                     Interlocked.Increment(ref numUpdated);
+                }
             }
             else
             {
