@@ -129,7 +129,7 @@ namespace IURLDLPlugins
 		/// Exchanges the pasted authorization code plus the PKCE verifier for tokens. The
 		/// redirect_uri must match the one sent in the browser login.
 		/// </summary>
-		private LoginResult GetResFromCode(string code, string rediectLoc, string codeVerify)
+		private LoginResult GetResFromCode(string code, string redirectLoc, string codeVerify)
 		{
 			LoginResult res = new LoginResult();
 			HttpWebRequest webRequest = CommonNet.CreateHttpWebRequest(lmaiConfig.loginStem + "oauth2/token");
@@ -139,7 +139,7 @@ namespace IURLDLPlugins
 			reqStr.AppendFormat("{0}={1}&", "grant_type", "authorization_code");
 			reqStr.AppendFormat("{0}={1}&", "client_id", HttpUtility.UrlEncode(lmaiConfig.clientId));
 			reqStr.AppendFormat("{0}={1}&", "code", HttpUtility.UrlEncode(code));
-			reqStr.AppendFormat("{0}={1}&", "redirect_uri", HttpUtility.UrlEncode(rediectLoc));
+			reqStr.AppendFormat("{0}={1}&", "redirect_uri", HttpUtility.UrlEncode(redirectLoc));
 			reqStr.AppendFormat("{0}={1}", "code_verifier", HttpUtility.UrlEncode(codeVerify));
 			string httpRequest = reqStr.ToString();
 			byte[] requestBytes = Encoding.UTF8.GetBytes(httpRequest);
@@ -216,7 +216,7 @@ namespace IURLDLPlugins
 		/// Builds a 50-character verifier from codeCharset and returns the standard base64 SHA-256
 		/// of it as the challenge. The verifier is handed back through the out parameter.
 		/// </summary>
-		private string GenerateCodeChallenge(out string verified)
+		private string GenerateCodeChallenge(out string verifier)
 		{
 			StringBuilder sb = new StringBuilder(50);
 			int codeChalSetLen = codeCharset.Length;
@@ -230,9 +230,9 @@ namespace IURLDLPlugins
 					sb.Append(codeCharset[(int)(BitConverter.ToUInt32(randBytes, 0) % (uint)codeChalSetLen)]);
 				}
 			}
-			verified = sb.ToString();
+			verifier = sb.ToString();
 			SHA256 sha256hasher = new SHA256Managed();
-			byte[] hash = sha256hasher.ComputeHash(Encoding.UTF8.GetBytes(verified));
+			byte[] hash = sha256hasher.ComputeHash(Encoding.UTF8.GetBytes(verifier));
 			string codeChallenge = Convert.ToBase64String(hash);
 			Trace.WriteLine(String.Format("CommonLogin: Generated code_challenge {0}", codeChallenge));
 			return codeChallenge;

@@ -40,7 +40,7 @@ namespace IURLDLPlugins {
         /// <summary>
         /// Implementations return the service matching the command name.
         /// </summary>
-        IPluggedService GetService(string commmand);
+        IPluggedService GetService(string command);
     }
 
     public interface IURLDLPluginExt {

@@ -138,8 +138,8 @@ namespace IURLDLPlugins
                 }
                 catch (Exception e)
                 {
-                    var msg1 = Common.FormatException(string.Format("reading/writing part {0} of {1}", partNum, videoId), e);
-                    Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg1));
+                    var msg = Common.FormatException(string.Format("reading/writing part {0} of {1}", partNum, videoId), e);
+                    Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg));
                     throw;
                 }
 
@@ -182,8 +182,8 @@ namespace IURLDLPlugins
                 }
                 catch (Exception e)
                 {
-                    var msg2 = Common.FormatException(string.Format("decrypting part {0} of video {1}", partNum, videoId), e);
-                    Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg2));
+                    var msg = Common.FormatException(string.Format("decrypting part {0} of video {1}", partNum, videoId), e);
+                    Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg));
                     Thread.Sleep(500);
                     continue;
                 }
@@ -308,8 +308,8 @@ namespace IURLDLPlugins
                             }
                             catch (Exception x)
                             {
-                                var msg3 = Common.FormatException(string.Format("doing ts concat for {0}", videoId), x);
-                                Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg3));
+                                var msg = Common.FormatException(string.Format("doing ts concat for {0}", videoId), x);
+                                Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg));
                                 if (attempt == 2)
                                     throw;
                                 else
@@ -492,8 +492,8 @@ namespace IURLDLPlugins
                 catch (Exception x)
                 {
                     Common.DeleteFileLoop(fullTsFile);
-                    var msg4 = Common.FormatException("TSMerging", x);
-                    Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg4));
+                    var msg = Common.FormatException("TSMerging", x);
+                    Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg));
                     if (attempt == 4)
                         throw;
                     else
@@ -529,8 +529,8 @@ namespace IURLDLPlugins
                 catch (Exception x)
                 {
                     Common.DeleteFileLoop(fullTsFile);
-                    string msg4 = Common.FormatException("TSMerging", x);
-                    Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg4));
+                    string msg = Common.FormatException("TSMerging", x);
+                    Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg));
                     if (attempt == 2)
                         return true;
                     continue;

@@ -12,7 +12,7 @@ namespace UrlDL
     {
         private IContainer components;
         private TextBox userNameText;
-        private TextBox paswordText;
+        private TextBox passwordText;
         private CheckBox showPasswordToggle;
         private CheckBox saveCredentialsToggle;
         private Button okButton;
@@ -70,11 +70,11 @@ namespace UrlDL
                 this.passwordBox.Text = winParams.secondEntryLabel;
             }
 
-            var e = Settings.GetInstance(); 
+            var s = Settings.GetInstance();
             // The CheckedChanged handler is already wired, so restoring true here unmasks the
             // password. Restoring false raises no event, and the designer's masking stays.
-            this.showPasswordToggle.Checked = e.Get<bool>("ShowPassword"); 
-            this.saveCredentialsToggle.Checked = e.Get<bool>("SaveCredentials");
+            this.showPasswordToggle.Checked = s.Get<bool>("ShowPassword");
+            this.saveCredentialsToggle.Checked = s.Get<bool>("SaveCredentials");
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace UrlDL
         /// <param name="e">The e.</param>
         private void showPasswordToggle_CheckedChanged(object sender, EventArgs e)
         {
-            this.paswordText.UseSystemPasswordChar = !this.showPasswordToggle.Checked;
+            this.passwordText.UseSystemPasswordChar = !this.showPasswordToggle.Checked;
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace UrlDL
         /// </summary>
         /// <param name="sender">The sender.</param>
         /// <param name="e">The e.</param>
-        private void paswordText_TextChanged(object sender, EventArgs e)
+        private void passwordText_TextChanged(object sender, EventArgs e)
         {
             this.EnableOKButtonIfBothAreFilled();
         }
@@ -112,7 +112,7 @@ namespace UrlDL
             // Whitespace counts as filled. OK starts disabled in the designer until both boxes
             // have text.
             this.okButton.Enabled = this.userNameText.Text.Length > 0
-                                    && this.paswordText.Text.Length > 0;
+                                    && this.passwordText.Text.Length > 0;
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace UrlDL
             // OK carries DialogResult.OK, so the form closes after this handler. The toggles are
             // stored only on OK; Cancel leaves the saved settings unchanged.
             this.UserData = new DataEntered();
-            this.UserData.Password = this.paswordText.Text;
+            this.UserData.Password = this.passwordText.Text;
             this.UserData.UserName = this.userNameText.Text;
             // Persist only records the checkbox; nothing in this form stores the credentials
             // themselves.
@@ -182,7 +182,7 @@ namespace UrlDL
         private void InitializeComponent()
         {
             this.userNameText = new TextBox();
-            this.paswordText = new TextBox();
+            this.passwordText = new TextBox();
             this.showPasswordToggle = new CheckBox();
             this.saveCredentialsToggle = new CheckBox();
             this.okButton = new Button();
@@ -201,15 +201,15 @@ namespace UrlDL
             this.userNameText.TabIndex = 3;
             this.userNameText.TextChanged += new EventHandler(this.userNameText_TextChanged);
             // 
-            // paswordText
+            // passwordText
             // 
-            this.paswordText.Anchor = ((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right);
-            this.paswordText.Location = new Point(75, 81);
-            this.paswordText.Name = "paswordText";
-            this.paswordText.Size = new Size(271, 20);
-            this.paswordText.TabIndex = 4;
-            this.paswordText.UseSystemPasswordChar = true;
-            this.paswordText.TextChanged += new EventHandler(this.paswordText_TextChanged);
+            this.passwordText.Anchor = ((AnchorStyles.Bottom | AnchorStyles.Left) | AnchorStyles.Right);
+            this.passwordText.Location = new Point(75, 81);
+            this.passwordText.Name = "passwordText";
+            this.passwordText.Size = new Size(271, 20);
+            this.passwordText.TabIndex = 4;
+            this.passwordText.UseSystemPasswordChar = true;
+            this.passwordText.TextChanged += new EventHandler(this.passwordText_TextChanged);
             // 
             // showPasswordToggle
             // 
@@ -306,7 +306,7 @@ namespace UrlDL
             this.Controls.Add(this.okButton);
             this.Controls.Add(this.saveCredentialsToggle);
             this.Controls.Add(this.showPasswordToggle);
-            this.Controls.Add(this.paswordText);
+            this.Controls.Add(this.passwordText);
             this.Controls.Add(this.userNameText);
             this.MaximizeBox = false;
             this.Name = "CredentialForm";

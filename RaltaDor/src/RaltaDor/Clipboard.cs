@@ -57,7 +57,7 @@ namespace RaltaDor
                   {
                      System.Windows.Forms.Clipboard.SetText(link);
                   }
-                  catch (Exception exc2)
+                  catch (Exception e)
                   {
                      // Finds the owner only on the first failure, since the lookup goes through
                      // the process list.
@@ -67,7 +67,7 @@ namespace RaltaDor
                         ownerFound = true;
                      }
 
-                     exc = exc2;
+                     exc = e;
                      if (retries < 4)
                         Thread.Sleep(500);
                      continue;
