@@ -41,7 +41,7 @@ namespace IURLDLPlugins
 			int align = Common.RoundUp(token.Length, multiple:4);
 			token = token.PadRight(align, '=');
 			byte[] decodedToken = Convert.FromBase64String(token);
-			return Encoding.UTF8.GetString(decodedToken);;
+			return Encoding.UTF8.GetString(decodedToken);
 		}
 	
 		/// <summary>
@@ -468,8 +468,7 @@ namespace IURLDLPlugins
 
 		public static AuthTokens GetTokens()
 		{
-			var tokens = ReadTokens();
-			return tokens;
+			return ReadTokens();
 		}
 
 		public void DeleteTokens()

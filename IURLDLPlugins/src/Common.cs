@@ -531,8 +531,7 @@ namespace IURLDLPlugins
                     sb.Append("--- Inner");
                 first = false;
                 sb.AppendLine("Exception type:");
-                Type myType = current.GetType();
-                sb.AppendLine(myType.FullName);
+                sb.AppendLine(current.GetType().FullName);
                 sb.AppendLine("Exception text:");
                 sb.AppendLine(current.Message);
                 sb.AppendLine();

@@ -73,7 +73,6 @@ namespace IURLDLPlugins
         {
             List<string> activeList = null;
             KeyIVAndParts activeKeyStruct = null;
-            int numLines = lines.Length;
 
             int partStartNum = 0;
             foreach (string oneLine in lines)

@@ -142,8 +142,6 @@ namespace IURLDLPlugins
                     Trace.WriteLine(string.Format("{0}: {1}", this.hostPlugin, msg));
                     throw;
                 }
-
-                long fileLength = fd.Length;
             } /* using fd */
 
             // A short stream for a known length is reported as cancellation after the partial file
@@ -438,8 +436,7 @@ namespace IURLDLPlugins
                 }
             }
             string newOutputFile = Path.GetFileNameWithoutExtension(outputFile) + ".ts";
-            bool retVal = false;
-            retVal = RunFFMPEG(string.Format(@"-hide_banner -y -f concat -i concat_{0}.txt -c copy ""{1}""", videoId, newOutputFile), "merge ts parts", outputDir, videoId, mainForm, true);
+            bool retVal = RunFFMPEG(string.Format(@"-hide_banner -y -f concat -i concat_{0}.txt -c copy ""{1}""", videoId, newOutputFile), "merge ts parts", outputDir, videoId, mainForm, true);
             if (retVal)
             {
                 RemoveTempFiles();

@@ -271,8 +271,7 @@ namespace UrlDL
             }
 
             FileStream dataStream = null;
-            string     localZipIIO = Path.Combine(localPath, "lmai-cef.zip");
-            string     localZip = localZipIIO;
+            string     localZip = Path.Combine(localPath, "lmai-cef.zip");
             string     cefZipLink;
 
             using (FileStream outer = tfStreamStart)

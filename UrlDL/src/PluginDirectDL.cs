@@ -125,7 +125,7 @@ namespace UrlDL
                 {
                     // The progress length is counted in 64 KiB ticks of the remaining bytes. For
                     // example, 10 MiB total with 2 MiB done gives 128 ticks.
-                    progressWnd.SetProgressLength((int)((totalSize - gotSoFar) / (long)buf.Length ));
+                    progressWnd.SetProgressLength((int)((totalSize - gotSoFar) / buf.Length));
                 }
 
                 int       readThisTime      = 0;
@@ -285,23 +285,18 @@ namespace UrlDL
 
         public override IURLDLPlugins.IURLDLJob CreateJob(string url, string outputFile)
         {
-            IURLDLPlugins.IURLDLJob j = new DirectDLJob(url, outputFile, this);
-
-            return j;
+            return new DirectDLJob(url, outputFile, this);
         }
         
         #region Job Persistence
         public override ICollection<IURLDLPlugins.IURLDLJob> LoadPersistedJobs(string directory)
         {
-            List<IURLDLJob> toReturn = new List<IURLDLJob>();
-
-            return toReturn;
+            return new List<IURLDLJob>();
         }
 
         public override uint PersistJobs(string directory, ICollection<IURLDLPlugins.IURLDLJob> jobs)
         {
-            uint persisted = 0;
-            return persisted;
+            return 0;
         }
         #endregion
 

@@ -320,8 +320,8 @@ namespace UrlDL
                 if (fi.FieldType == s)
                 {
                     string val = (string)fi.GetValue(this);
-                    string valCopy =  String.IsNullOrEmpty(val) ? null : val;
-                    fi.SetValue(c, (object)valCopy);
+                    string valCopy = String.IsNullOrEmpty(val) ? null : val;
+                    fi.SetValue(c, valCopy);
                 }
             }
             c.benefits = new string[this.benefits.Length];

@@ -155,7 +155,6 @@ namespace RaltaDor
             webView.AddressChanged += Wv_AddressChange;
             webView.IsBrowserInitializedChanged += Wv_BrowserCreated;
             webView.LoadingStateChanged += Wv_LoadingStateChange;
-            var currentHandler = webView.RequestHandler;
             webView.RequestHandler = new DORTEDEXRequestHandler(reqInterceptor);
             webView.MenuHandler = new DORTEDEXMenuHandler();
             // Panel2 still holds startupLabel. The webview goes beneath it so the label stays
@@ -421,7 +420,7 @@ namespace RaltaDor
             // to have our own icon
             try
             {
-                IntPtr hInst = Marshal.GetHINSTANCE((Assembly.GetExecutingAssembly().ManifestModule));
+                IntPtr hInst = Marshal.GetHINSTANCE(Assembly.GetExecutingAssembly().ManifestModule);
                 // LoadResIcon returns 0 on success and puts the icon handle into hInst, which
                 // reuses the instance variable. The size asked for is 128x128.
                 int err = Win32.LoadResIcon(hInst, ((IntPtr)32512) /* IDI_APPLICATION */, 128, 128, out hInst);

@@ -48,15 +48,13 @@ namespace UrlDL
     /// </summary>
     public LMAIConfig Clone()
     {
-      var newLmai = new LMAIConfig()
+      return new LMAIConfig()
       {
         amzConfig = amzConfig.Clone(),
         userAgent = userAgent,
         allowedTime = allowedTime,
         version = version
       };
-
-      return newLmai;
     }
   }
 
