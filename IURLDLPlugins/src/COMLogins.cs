@@ -347,7 +347,7 @@ namespace IURLDLPlugins
 		/// </summary>
 		public LoginResult Login(Credentials creds)
 		{
-			IPluginUIServices uiSvcs = Settings.Get<IPluginUIServices>("TEMP_PLUGIN_UI_SERVICES", null);
+			IPluginUIServices uiSvcs = Settings.Get<IPluginUIServices>(Settings.TEMP_PLUGIN_UI_SERVICES, null);
 			if (uiSvcs == null)
 			{
 				Trace.WriteLine($"LMAILogin: Couldn't get plugin ui services for login");
@@ -378,7 +378,7 @@ namespace IURLDLPlugins
 		/// </summary>
 		public void RefreshToken(AuthTokens authTokens)
 		{
-			IPluginUIServices uiSvcs = Settings.Get<IPluginUIServices>("TEMP_PLUGIN_UI_SERVICES", null);
+			IPluginUIServices uiSvcs = Settings.Get<IPluginUIServices>(Settings.TEMP_PLUGIN_UI_SERVICES, null);
 			if (uiSvcs == null)
 			{
 				Trace.WriteLine($"LMAILogin: Couldn't get plugin ui services for token refresh");

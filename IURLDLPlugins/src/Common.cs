@@ -333,7 +333,7 @@ namespace IURLDLPlugins
             string pluginDir = null;
             try
             {
-                pluginDir = Settings.Get<string>("TEMP_PLUGINS_DIR");
+                pluginDir = Settings.Get<string>(Settings.TEMP_PLUGINS_DIR);
             }
             catch (Exception) { }
 

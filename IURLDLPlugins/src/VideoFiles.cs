@@ -393,7 +393,7 @@ namespace IURLDLPlugins
             }
 
             string metadataFile = null;
-            if (Settings.Get<bool>("ADD_MP4_METADATA"))
+            if (Settings.Get<bool>(Settings.ADD_METADATA))
                 metadataFile = GenerateMetadataFile(metadata);
 
             string newOutputFile = Path.GetFileNameWithoutExtension(outputFile) + ".mp4";
@@ -476,7 +476,7 @@ namespace IURLDLPlugins
             bool isAudio = IsAudioFile();
             string fullTsFile = isAudio ? outputFile : Path.ChangeExtension(outputFile, ".ts");
             fullTsFile = Common.LongifyPathIfNecessary(fullTsFile);
-            bool extractSubs = !isAudio && Settings.Get<bool>("EXTRACT_SUBTITlES");
+            bool extractSubs = !isAudio && Settings.Get<bool>(Settings.EXTRACT_SUBTITLES);
             // Probed before merging because the merge deletes the part files.
             bool hasEmbeddedSubs = extractSubs ? HasEmbeddedSubs() : false;
             mainForm.UpdateStatusText("Merging parts");
@@ -515,7 +515,7 @@ namespace IURLDLPlugins
             string newTSFile = Path.Combine(outputDir, Path.GetFileNameWithoutExtension(outputFile) + ".ts");
             string fullTsFile = Common.LongifyPathIfNecessary(newTSFile);
             mainForm.UpdateStatusText("Merging parts");
-            bool extractSubs = Settings.Get<bool>("EXTRACT_SUBTITlES");
+            bool extractSubs = Settings.Get<bool>(Settings.EXTRACT_SUBTITLES);
             bool hasEmbeddedSubs = extractSubs ? HasEmbeddedSubs() : false;
             for (int attempt = 0; attempt < 3; ++attempt)
             {
@@ -539,11 +539,11 @@ namespace IURLDLPlugins
             if (extractSubs && hasEmbeddedSubs)
                 ExtractSubs(newTSFile, false);
 
-            if (Settings.Get<bool>("DO_TS_OUTPUT") || extension == ".ts")
+            if (Settings.Get<bool>(Settings.DO_TS_OUTPUT) || extension == ".ts")
                 return false;
             string newOutputFile = Path.GetFileNameWithoutExtension(outputFile) + ".mp4";
             string metadataFile = null;
-            if (Settings.Get<bool>("ADD_MP4_METADATA"))
+            if (Settings.Get<bool>(Settings.ADD_METADATA))
                 metadataFile = GenerateMetadataFile(metadata);
 
             string commandLine = string.Format((metadataFile == null) ? 

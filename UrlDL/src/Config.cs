@@ -165,7 +165,7 @@ namespace UrlDL {
             
             // A save is queued only for a strictly newer version; an equal or older fetched config
             // is still applied to this run but never written to disk.
-            uint ver = Settings.GetInstance().Get<uint>("LocalConfigVer");
+            uint ver = Settings.GetInstance().Get<uint>(Settings.LOCAL_CONFIG_VERSION);
             if (conf.version > ver) {
                 // Saving runs on a pool thread with a copy, since SaveNewConfig strips user data
                 // from the object it is given.
@@ -208,7 +208,7 @@ namespace UrlDL {
             c.upgrades.Clear();//no reason to keep those, 
             c.recognisers.Clear();
             String s = JsonConvert.SerializeObject(c);
-            String path = Path.Combine(IURLDLPlugins.Settings.Get<String>("TEMP_CODE_DIR"), LOCAL_CONFIG_FILE);
+            String path = Path.Combine(IURLDLPlugins.Settings.Get<String>(IURLDLPlugins.Settings.TEMP_CODE_DIR), LOCAL_CONFIG_FILE);
             try {
                 // The file is written to TEMP_CODE_DIR, while LoadLocalConfig reads from the
                 // executable's directory; only a file placed there is loaded at the next start.
@@ -216,7 +216,7 @@ namespace UrlDL {
                 // The stored version moves up only after a successful write, so a failed save
                 // leaves the old number and a later Update with the same version queues the save
                 // again.
-                Settings.GetInstance().Set<uint>("LocalConfigVer", c.version);
+                Settings.GetInstance().Set<uint>(Settings.LOCAL_CONFIG_VERSION, c.version);
             } catch (Exception e) {
                 Trace.WriteLine("Config: " + Common.FormatException("saving new config", e));
             }

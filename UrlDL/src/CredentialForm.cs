@@ -73,8 +73,8 @@ namespace UrlDL
             var s = Settings.GetInstance();
             // The CheckedChanged handler is already wired, so restoring true here unmasks the
             // password. Restoring false raises no event, and the designer's masking stays.
-            this.showPasswordToggle.Checked = s.Get<bool>("ShowPassword");
-            this.saveCredentialsToggle.Checked = s.Get<bool>("SaveCredentials");
+            this.showPasswordToggle.Checked = s.Get<bool>(Settings.SHOW_PASSWORD);
+            this.saveCredentialsToggle.Checked = s.Get<bool>(Settings.SAVE_CREDENTIALS);
         }
 
         /// <summary>
@@ -132,8 +132,8 @@ namespace UrlDL
             this.UserData.Persist = this.saveCredentialsToggle.Checked;
 
             var s = Settings.GetInstance();
-            s.Set("ShowPassword", this.showPasswordToggle.Checked);
-            s.Set("SaveCredentials", this.saveCredentialsToggle.Checked);           
+            s.Set(Settings.SHOW_PASSWORD, this.showPasswordToggle.Checked);
+            s.Set(Settings.SAVE_CREDENTIALS, this.saveCredentialsToggle.Checked);           
         }
 
         /// <summary>

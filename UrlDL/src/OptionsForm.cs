@@ -31,7 +31,7 @@ namespace UrlDL
             autoQualityChoiceBox.DisplayMember = "Name";
             autoQualityChoiceBox.ValueMember = "Value";
 
-            string autoQualityChoice = IURLDLPlugins.Settings.Get<string>("AUTO_QUALITY");
+            string autoQualityChoice = IURLDLPlugins.Settings.Get<string>(IURLDLPlugins.Settings.AUTO_QUALITY);
             // A stored value matching no entry leaves the box on its initial selection.
             if (!string.IsNullOrEmpty(autoQualityChoice))
             {
@@ -44,15 +44,14 @@ namespace UrlDL
                     }
                 }
             }
-            tsOutput.Checked = IURLDLPlugins.Settings.Get<bool>("DO_TS_OUTPUT");
-            // This key must be spelled exactly as on save, including its casing.
-            subtitleCheck.Checked = IURLDLPlugins.Settings.Get<bool>("EXTRACT_SUBTITlES");
-            metadataCheck.Checked = IURLDLPlugins.Settings.Get<bool>("ADD_MP4_METADATA", true);
-            thumbnailCheck.Checked = IURLDLPlugins.Settings.Get<bool>("DOWNLOAD_THUMBNAILS", true);
-            impreciseTrimCheck.Checked = IURLDLPlugins.Settings.Get<bool>("IMPRECISE_TRIMS", true);
+            tsOutput.Checked = IURLDLPlugins.Settings.Get<bool>(IURLDLPlugins.Settings.DO_TS_OUTPUT);
+            subtitleCheck.Checked = IURLDLPlugins.Settings.Get<bool>(IURLDLPlugins.Settings.EXTRACT_SUBTITLES);
+            metadataCheck.Checked = IURLDLPlugins.Settings.Get<bool>(IURLDLPlugins.Settings.ADD_METADATA, true);
+            thumbnailCheck.Checked = IURLDLPlugins.Settings.Get<bool>(IURLDLPlugins.Settings.DOWNLOAD_THUMBNAILS, true);
+            impreciseTrimCheck.Checked = IURLDLPlugins.Settings.Get<bool>(IURLDLPlugins.Settings.IMPRECISE_TRIMS, true);
 
             sectionHelpText.Text = "Type in the box and use the dropdown to set the file\nname format for files downloaded as a playlist\nor single videos when no file name is entered";
-            string seriesFormat = IURLDLPlugins.Settings.Get<string>("SERIES_FILENAME_FORMAT", "{Episode}");
+            string seriesFormat = IURLDLPlugins.Settings.Get<string>(IURLDLPlugins.Settings.SERIES_FILENAME_FORMAT, "{Episode}");
             sff = new SeriesFileFormatter(seriesFormat);
             replacements = new Dictionary<string, string>(5);
             ListBoxSelectionText[] possibleSectionChoices = new ListBoxSelectionText[] {
@@ -82,7 +81,7 @@ namespace UrlDL
             // replacements must already exist.
             formatStringText.Text = seriesFormat;
 
-            IURLDLPlugins.Settings.DownloadDuplicateAnswer dda = IURLDLPlugins.Settings.Get<IURLDLPlugins.Settings.DownloadDuplicateAnswer>("DOWNLOAD_DUPLICATES", IURLDLPlugins.Settings.DownloadDuplicateAnswer.NO_ANSWER);
+            IURLDLPlugins.Settings.DownloadDuplicateAnswer dda = IURLDLPlugins.Settings.Get<IURLDLPlugins.Settings.DownloadDuplicateAnswer>(IURLDLPlugins.Settings.DOWNLOAD_DUPLICATES, IURLDLPlugins.Settings.DownloadDuplicateAnswer.NO_ANSWER);
             // The enum value is used as the item index, so its order must match "Ask", "Always
             // Download", "Always Ignore".
             duplicateAnswerChoiceBox.SelectedIndex = (int)dda;
@@ -136,25 +135,25 @@ namespace UrlDL
             // Choosing "(none)" removes the key instead of storing an empty string.
             if (string.IsNullOrEmpty(qualityChoice))
             {
-                IURLDLPlugins.Settings.RemoveSetting("AUTO_QUALITY");
+                IURLDLPlugins.Settings.RemoveSetting(IURLDLPlugins.Settings.AUTO_QUALITY);
             }
             else
             {
-                IURLDLPlugins.Settings.Set("AUTO_QUALITY", qualityChoice);
+                IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.AUTO_QUALITY, qualityChoice);
             }
-            IURLDLPlugins.Settings.Set("SERIES_FILENAME_FORMAT", formatStringText.Text);
-            IURLDLPlugins.Settings.Set("DO_TS_OUTPUT", tsOutput.Checked);
-            IURLDLPlugins.Settings.Set("EXTRACT_SUBTITlES", subtitleCheck.Checked);
-            IURLDLPlugins.Settings.Set("ADD_MP4_METADATA", metadataCheck.Checked);
-            IURLDLPlugins.Settings.Set("DOWNLOAD_THUMBNAILS", thumbnailCheck.Checked);
-            IURLDLPlugins.Settings.Set("IMPRECISE_TRIMS", impreciseTrimCheck.Checked);
+            IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.SERIES_FILENAME_FORMAT, formatStringText.Text);
+            IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.DO_TS_OUTPUT, tsOutput.Checked);
+            IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.EXTRACT_SUBTITLES, subtitleCheck.Checked);
+            IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.ADD_METADATA, metadataCheck.Checked);
+            IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.DOWNLOAD_THUMBNAILS, thumbnailCheck.Checked);
+            IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.IMPRECISE_TRIMS, impreciseTrimCheck.Checked);
 
             int dda = duplicateAnswerChoiceBox.SelectedIndex;
             // Only the three item indexes are saved; with no selection (-1) the stored answer is
             // left unchanged.
             if (dda >= 0 && dda <= 2)
             {
-                IURLDLPlugins.Settings.Set("DOWNLOAD_DUPLICATES", (IURLDLPlugins.Settings.DownloadDuplicateAnswer)dda);
+                IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.DOWNLOAD_DUPLICATES, (IURLDLPlugins.Settings.DownloadDuplicateAnswer)dda);
             }
 
             Close();
@@ -192,7 +191,7 @@ namespace UrlDL
                 {
                     // Reset restores the last saved pattern, or "{Episode}" when none is saved,
                     // not the text shown when the dialog opened.
-                    formatStringText.Text = IURLDLPlugins.Settings.Get<string>("SERIES_FILENAME_FORMAT", "{Episode}");
+                    formatStringText.Text = IURLDLPlugins.Settings.Get<string>(IURLDLPlugins.Settings.SERIES_FILENAME_FORMAT, "{Episode}");
                 }
 
                 // Returning to index 0 lets the same entry be picked again; the event this raises

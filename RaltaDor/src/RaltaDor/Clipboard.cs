@@ -82,7 +82,7 @@ namespace RaltaDor
                   string desc = Common.FormatException("putting url on clipboard", exc);
                   Trace.WriteLine("Clipboard: " + desc);
 
-                  IPluginUIServices uiServices = IURLDLPlugins.Settings.Get<IPluginUIServices>("TEMP_PLUGIN_UI_SERVICES");
+                  IPluginUIServices uiServices = IURLDLPlugins.Settings.Get<IPluginUIServices>(IURLDLPlugins.Settings.TEMP_PLUGIN_UI_SERVICES);
                   if (uiServices != null)
                   {
                      // The owner clause is left out when no owner could be named.

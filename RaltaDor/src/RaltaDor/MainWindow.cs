@@ -33,7 +33,7 @@ namespace RaltaDor
             Icon = GetPEIcon();
 
             // plugin messaging is implemented via UI services on windows, so set up that service
-            IURLDLPlugins.Settings.Set("TEMP_PLUGIN_UI_SERVICES", new WinServices(this));
+            IURLDLPlugins.Settings.Set(IURLDLPlugins.Settings.TEMP_PLUGIN_UI_SERVICES, new WinServices(this));
 
             plugins = new Plugins();
             settings = s;
@@ -41,8 +41,8 @@ namespace RaltaDor
 
             // A stored 0 means no size was saved yet. The size is only applied when both values
             // are positive.
-            int ht = s.Get("MainWindowHeight", 0);
-            int wid = s.Get("MainWindowWidth", 0);
+            int ht = s.Get(UrlDL.Settings.WINDOW_HEIGHT, 0);
+            int wid = s.Get(UrlDL.Settings.WINDOW_WIDTH, 0);
             if ((ht > 0) && (wid > 0))
             {
                 this.Size = new Size(wid, ht);
@@ -313,12 +313,12 @@ namespace RaltaDor
                 // assigned.
                 if (Width >= this.MinimumSize.Width)
                 {
-                    settings.Set("MainWindowWidth", Width);
+                    settings.Set(UrlDL.Settings.WINDOW_WIDTH, Width);
                 }
 
                 if (Height >= this.MinimumSize.Height)
                 {
-                    settings.Set("MainWindowHeight", Height);
+                    settings.Set(UrlDL.Settings.WINDOW_HEIGHT, Height);
                 }
             }
         }

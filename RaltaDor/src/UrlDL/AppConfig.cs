@@ -40,7 +40,7 @@ namespace UrlDL {
 			SetConfig(conf);
 			// The config applies at once. Only a version above the recorded one is saved, on a
 			// clone, so clearing allowedTime leaves RawConfig unchanged.
-			var v = Settings.GetInstance().Get<uint>("LocalConfigVer");
+			var v = Settings.GetInstance().Get<uint>(Settings.LOCAL_CONFIG_VERSION);
 			// Save newer config
 			if (conf.version > v)
 				ThreadPool.QueueUserWorkItem(SaveNewConfig, conf.Clone());
@@ -56,12 +56,12 @@ namespace UrlDL {
 			// Clean up timestamp
 			config.allowedTime = 0;
 			var json = Newtonsoft.Json.JsonConvert.SerializeObject(config);
-			var path = Path.Combine(IURLDLPlugins.Settings.Get<string>("TEMP_CODE_DIR"), CONFIG_FILE);
+			var path = Path.Combine(IURLDLPlugins.Settings.Get<string>(IURLDLPlugins.Settings.TEMP_CODE_DIR), CONFIG_FILE);
 			try {
 				File.WriteAllText(path, json);
 				// The version is recorded only after the write succeeds, so a failed save keeps
 				// the old number and a later Update saves again.
-				Settings.GetInstance().Set<uint>("LocalConfigVer", config.version);
+				Settings.GetInstance().Set<uint>(Settings.LOCAL_CONFIG_VERSION, config.version);
 			} catch (Exception ex) {
 				Trace.WriteLine($"Config: {Common.FormatException("saving new config", ex)}");
 			}
@@ -70,7 +70,7 @@ namespace UrlDL {
 		/// <exception cref="System.IOException"></exception>
 		internal static LMAIConfig LoadLocalConfig() {
 			return Common.ParseJSonText<LMAIConfig>(
-				File.ReadAllText(Path.Combine(IURLDLPlugins.Settings.Get<string>("TEMP_CODE_DIR"), CONFIG_FILE)));
+				File.ReadAllText(Path.Combine(IURLDLPlugins.Settings.Get<string>(IURLDLPlugins.Settings.TEMP_CODE_DIR), CONFIG_FILE)));
 		}
 	}
 }
