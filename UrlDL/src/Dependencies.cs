@@ -114,7 +114,7 @@ namespace UrlDL
             flags |= CheckDirForFile(depsDir, "ffmpeg.exe",      "FFMPEG", Installed.FFMPEG);
             flags |= CheckDirForFile(depsDir, "youtube-dl.exe",  "YTDL" ,  Installed.YOUTUBE_DL);
             flags |= CheckDirForFile(depsDir, "youtube-dlp.exe", "YTDLP",  Installed.YOUTUBE_DLP);
-            flags |= CheckForCef105(Common.OS.Win);
+            flags |= CheckForCef(Common.OS.Win);
 
             Trace.WriteLine(string.Format("Dependencies: Windows checking returned 0x{0:x}", (int)flags));
             return flags;
@@ -167,7 +167,7 @@ namespace UrlDL
             // variable pointing at the /usr/local/bin copy. The flags are the OR of both searches.
             return Installed.NONE     | CheckNixDir("/usr/bin/") 
                                       | CheckNixDir("/usr/local/bin/")
-                                      | CheckForCef105(Common.OS.Nix);
+                                      | CheckForCef(Common.OS.Nix);
         }
 
         private static Installed CheckExistingEnvVar(string envvar, Installed toSet)
@@ -216,7 +216,7 @@ namespace UrlDL
             return flags;
         }
 
-        static Installed CheckForCef105(Common.OS os)
+        static Installed CheckForCef(Common.OS os)
         {
             int    size	  = IntPtr.Size;
             string fileName = String.Format(CEF_INSTALLED_FILE_FORMAT, (os == Common.OS.Win) ? "win" : "lin", (size == 8) ? "64" : "32");
@@ -362,7 +362,7 @@ namespace UrlDL
                     return;
                 }
 
-                // The marker file is written last, so CheckForCef105 only sees the runtime as
+                // The marker file is written last, so CheckForCef only sees the runtime as
                 // installed once the unpack has completed without a failed entry.
                 File.WriteAllText(Path.Combine(cefDir, fileName), "1");
             }
