@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 
 namespace IURLDLPlugins {
 
@@ -77,7 +76,6 @@ namespace IURLDLPlugins {
         /// <summary>
         /// TickProgress advances the bar by one step toward the length set by SetProgressLength.
         /// </summary>
-        [SuppressMessage("Design", "CA1024:Use properties where appropriate")]
         void TickProgress();
         bool Cancelled { get; set; }
         /// <summary>
