@@ -69,7 +69,7 @@ namespace IURLDLPlugins {
 
     public interface IJobUIEntry {
         void UpdateStatusText(string text);
-        void SetProgressLength(int num);
+        void SetProgressLength(int length);
         void SetProgressVisibility(bool visible);
         void SetProgressToMarquee();
 

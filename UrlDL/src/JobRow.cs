@@ -56,12 +56,12 @@ namespace UrlDL
             OnUI(() => statusLabel.Text = text);
         }
 
-        public void SetProgressLength(int num)
+        public void SetProgressLength(int length)
         {
             OnUI(() =>
             {
                 progress.Style = ProgressBarStyle.Continuous;
-                progress.Maximum = Math.Max(num, 1);
+                progress.Maximum = Math.Max(length, 1);
                 progress.Value = 0;
                 progress.Visible = true;
             });

@@ -18,7 +18,6 @@ namespace UrlDL
 
 		public PluginAbout(List<IURLDLPlugins.PluginInfo> plugins, AppConfig conf)
 		{
-			int num = plugins.Count;
 			InitializeComponent();
 
 			// The designer sets the XP style. Without common controls v6, the list falls back to
@@ -28,8 +27,8 @@ namespace UrlDL
 				pluginList.ControlStyle = GlacialComponents.Controls.GLControlStyles.Normal;
 			}
 
-			GLItem[] items = new GLItem[num];
-			for (int i = 0; i<num; i++)
+			GLItem[] items = new GLItem[plugins.Count];
+			for (int i = 0; i<plugins.Count; i++)
 			{
 				IURLDLPlugins.PluginInfo pinfo = plugins[i];
 

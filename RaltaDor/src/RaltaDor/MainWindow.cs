@@ -592,7 +592,7 @@ namespace RaltaDor
             throw new NotSupportedException();
         }
 
-        public void SetProgressLength(int num)
+        public void SetProgressLength(int length)
         {
             throw new NotSupportedException();
         }
